@@ -1,0 +1,11 @@
+namespace Photo2Cloud.Core
+{
+    /// <summary>
+    /// Dark is the first member, so default(ApplicationTheme) is Dark.
+    /// </summary>
+    public enum ApplicationTheme
+    {
+        Dark,
+        Light
+    }
+}

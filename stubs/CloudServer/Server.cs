@@ -30,7 +30,7 @@ namespace CloudServer
         public static Server Start()
         {
             Server server = new Server();
-            server.Store = Store.Open(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Photo2CloudCloud"));
+            server.Store = Store.Open(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Photo2CloudCloud"));
             Services.RegisterAll(server);
             var random = new Random();
             for (int attempt = 0; ; attempt++)

@@ -166,6 +166,8 @@ namespace Photo2Cloud.Core
                 HttpWebResponse httpWebResponse = (HttpWebResponse)webRequest.EndGetResponse(asyncResult);
                 StreamReader reader = new StreamReader(httpWebResponse.GetResponseStream());
                 reader.ReadToEnd();
+                // The buffered response is one stream: rewind it for the JSON read below.
+                httpWebResponse.GetResponseStream().Seek(0L, SeekOrigin.Begin);
 
                 if (httpWebResponse.StatusCode == HttpStatusCode.OK)
                 {
@@ -331,7 +333,7 @@ namespace Photo2Cloud.Core
                 return;
             }
             
-            UriBuilder uriBuilder = new UriBuilder("https://www.googleapis.com/drive/v1/files/" + account.UserID);
+            UriBuilder uriBuilder = new UriBuilder("https://www.googleapis.com/drive/v1/files/" + folderId);
             this.request = (HttpWebRequest)WebRequest.Create(uriBuilder.Uri);
             this.request.Method = "GET";
             this.request.Headers["Authorization"] = "Bearer " + account.Token;

@@ -157,6 +157,8 @@ namespace Photo2Cloud.Core
                 HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(asyncResult);
 
                 String x = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                // The buffered response is one stream: rewind it for the JSON read below.
+                response.GetResponseStream().Seek(0, SeekOrigin.Begin);
 
                 if (response.StatusCode == HttpStatusCode.OK)
                 {

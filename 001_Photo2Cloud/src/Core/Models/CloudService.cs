@@ -45,6 +45,9 @@ namespace Photo2Cloud.Core.Models
             _providers.Add(new SkydriveProvider());
             SubscribeEvents(_providers[_providers.Count - 1]);
 
+            _providers.Add(new GoogleDriveProvider());
+            SubscribeEvents(_providers[_providers.Count - 1]);
+
 
 
         }

@@ -308,7 +308,7 @@ namespace Photo2Cloud.Core.Models
                         // In trial mode, only error-free sends add to the stored counter. When the
                         // counter reaches 5, the whole service stops and the remaining requests
                         // are removed.
-                        if (IsTrial && !content.SentError)
+                        if (IsTrial && updateStatus && !content.SentError)
                         {
                             if (Photo2Cloud.DL.Photo2Cloud.IncreaseSent() >= 5)
                             {
@@ -757,6 +757,9 @@ namespace Photo2Cloud.Core.Models
                         break;
                     case "Picasa":
                         provider = new PicasaProvider();
+                        break;
+                    case "Drive":
+                        provider = new GoogleDriveProvider();
                         break;
                 }
                 if (provider != null)

@@ -49,7 +49,16 @@ namespace PhoneHost
         /// <summary>For tests: new app data (XDG_DATA_HOME) and a cloud stand-in of its own.</summary>
         public static Phone Start()
         {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "p2c-" + Guid.NewGuid().ToString("N")));
+            string data = Path.Combine(Path.GetTempPath(), "p2c-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            Environment.SetEnvironmentVariable("PHOTO2CLOUD_PICTURES", Path.Combine(data, "Pictures"));
+            return new Phone(true);
+        }
+
+        /// <summary>For tests: the same phone started again, over the app data and cloud store of this one.</summary>
+        public Phone Restart()
+        {
+            Dispose();
             return new Phone(true);
         }
 
@@ -83,10 +92,13 @@ namespace PhoneHost
                 messages.Add(text);
         }
 
-        /// <summary>A view model that becomes current runs its LoadedCommand, as its view's Loaded would.</summary>
+        /// <summary>
+        /// A view model that becomes current runs its LoadedCommand, as its view's Loaded would (the
+        /// folder browser's view refreshed the folder instead).
+        /// </summary>
         private static void Loaded(object screen)
         {
-            ICommand loaded = Command(screen, "Loaded");
+            ICommand loaded = Command(screen, "Loaded") ?? Command(screen, "RefreshFolder");
             if (loaded != null)
                 loaded.Execute(null);
         }
@@ -337,7 +349,8 @@ namespace PhoneHost
         /// <summary>
         /// Links an account of the given type as a user does, from the main screen: accounts, add,
         /// pick the provider, sign in, then save on the account screen (under the given name, else
-        /// the provider's). Returns the saved account, or null when the sign-in failed.
+        /// the provider's), and back to the main screen. Returns the saved account, or null when the
+        /// sign-in failed.
         /// </summary>
         public Account LinkAccount(string type, bool deny = false, string name = null)
         {
@@ -357,8 +370,59 @@ namespace PhoneHost
             if (name != null)
                 Set("AccountName", name);
             Do("Save");
-            WaitFor(() => !(Screen is AccountViewModel));
+            WaitFor(() => Screen is AccountsViewModel);
+            Back();
+            WaitFor(() => Screen is MainViewModel);
             return account;
+        }
+
+        /// <summary>
+        /// Maps a device album to a cloud folder as a user does, from the main screen: the account,
+        /// add mapping, the album, the destination (into each folder named), the options, save; then
+        /// back to the main screen.
+        /// </summary>
+        public void Map(string accountName, string albumName, string[] folders, bool wifiOnly = false, bool externalPowerOnly = false, bool dontSync = false, bool overwrite = false)
+        {
+            Do("Accounts");
+            WaitFor(() => Screen is AccountsViewModel && ((AccountsViewModel)Screen).Accounts.Count > 0);
+            Pick("Accounts", ((AccountsViewModel)Screen).Accounts.FindIndex(a => a.Name == accountName));
+            WaitFor(() => Screen is AccountViewModel);
+            Do("AddAlbum");
+            WaitFor(() => Screen is SelectAlbumViewModel && ((SelectAlbumViewModel)Screen).Albums != null);
+            Pick("Albums", ((SelectAlbumViewModel)Screen).Albums.FindIndex(a => a.Name == albumName));
+            if (((SelectAlbumViewModel)Screen).IsBrowserEnabled)
+            {
+                Do("SelectDestination");
+                WaitFor(() => Screen is FolderBrowserViewModel && !((FolderBrowserViewModel)Screen).IsBusy);
+                foreach (string folder in folders)
+                {
+                    Pick("Items", ((FolderBrowserViewModel)Screen).Items.FindIndex(i => i.Name == folder));
+                    WaitFor(() => !((FolderBrowserViewModel)Screen).IsBusy);
+                }
+                Do("ConfirmFolder");
+                WaitFor(() => Screen is SelectAlbumViewModel);
+            }
+            Set("WifiOnly", wifiOnly.ToString());
+            Set("ExternalPowerOnly", externalPowerOnly.ToString());
+            Set("DontSync", dontSync.ToString());
+            Set("OverwriteExisting", overwrite.ToString());
+            Do("SaveAlbum");
+            WaitFor(() => Screen is AccountViewModel);
+            Back();
+            WaitFor(() => Screen is AccountsViewModel);
+            Back();
+            WaitFor(() => Screen is MainViewModel);
+        }
+
+        /// <summary>Puts a picture into an album of the phone's picture library (PHOTO2CLOUD_PICTURES).</summary>
+        public static string AddPicture(string album, string name, DateTime date, int size = 2000)
+        {
+            string folder = Path.Combine(Environment.GetEnvironmentVariable("PHOTO2CLOUD_PICTURES"), album);
+            Directory.CreateDirectory(folder);
+            string file = Path.Combine(folder, name);
+            File.WriteAllBytes(file, Enumerable.Range(0, size).Select(i => (byte)(i * 7 + name.Length)).ToArray());
+            File.SetLastWriteTime(file, date);
+            return file;
         }
 
         /// <summary>Runs a cloud call and waits for the cloud service's first answer to it.</summary>

@@ -505,7 +505,7 @@ namespace Photo2Cloud.Core
         /// </summary>
         public BackgroundTransferRequest PrepareTransfer(Account account, Album album, string fileName, Stream file)
         {
-            string tag = DateTime.Now.ToString("yyyyMMddHHmmssff");
+            string tag = DateTime.Now.ToString("yyyyMMddHHmmssfffffff");
             boundary = "----------" + DateTime.Now.Ticks.ToString("x");
 
             using (var isoStore = IsolatedStorageFile.GetUserStoreForApplication())

@@ -479,7 +479,7 @@ namespace Photo2Cloud.Core
         public BackgroundTransferRequest PrepareTransfer(Account account, Album album, string fileName, Stream file)
         {
             DateTime x = DateTime.Now;
-            string tag = x.ToString("yyyyMMddHHmmssff");
+            string tag = x.ToString("yyyyMMddHHmmssfffffff");
             string boundary = "---------------------------" + x.Ticks.ToString("x");
 
             Dictionary<string, string> parameters = new Dictionary<string, string>();

@@ -480,7 +480,7 @@ namespace Photo2Cloud.Core
         /// </summary>
         public BackgroundTransferRequest PrepareTransfer(Account account, Album album, string fileName, Stream file)
         {
-            string tag = DateTime.Now.ToString("yyyyMMddHHmmssff");
+            string tag = DateTime.Now.ToString("yyyyMMddHHmmssfffffff");
             string path = "/shared/transfers/" + album.ID + "/" + tag;
             boundary = "----------" + DateTime.Now.Ticks.ToString("x");
 

@@ -1,3 +1,4 @@
+// Part of the cloud stand-in (stubs/CloudServer): registers every service's routes.
 using System.Linq;
 using System.Reflection;
 

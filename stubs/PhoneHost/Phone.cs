@@ -241,12 +241,18 @@ namespace PhoneHost
             Settle();
         }
 
-        /// <summary>A tap on item INDEX of the screen's list LIST.</summary>
+        /// <summary>A tap on item INDEX of the screen's list LIST, or of a page's picker LIST.</summary>
         public void Pick(string list, int index)
         {
             Ui(() =>
             {
                 object screen = Screen;
+                FieldInfo picker = screen.GetType().GetProperty(list) == null ? Field(screen, list) : null;
+                if (picker != null)
+                {
+                    ((System.Windows.Controls.Primitives.Selector)picker.GetValue(screen)).SelectedIndex = index;
+                    return;
+                }
                 IList items = ((IEnumerable)screen.GetType().GetProperty(list).GetValue(screen)).Cast<object>().ToList();
                 object item = items[index];
                 ICommand selection = Command(screen, "SelectionChanged");
@@ -314,7 +320,9 @@ namespace PhoneHost
         {
             Type type = typeof(Photo2Cloud.WP.App).Assembly.GetTypes()
                 .Where(t => typeof(FrameworkElement).IsAssignableFrom(t))
-                .First(t => t.Name.StartsWith(page, StringComparison.OrdinalIgnoreCase));
+                .FirstOrDefault(t => t.Name.StartsWith(page, StringComparison.OrdinalIgnoreCase));
+            if (type == null)
+                throw new InvalidOperationException("No page named " + page);
             Ui(() =>
             {
                 object content = type.GetConstructor(Type.EmptyTypes) != null ? Activator.CreateInstance(type) : Activator.CreateInstance(type, arg ?? "0");

@@ -141,10 +141,11 @@ namespace Photo2Cloud.Tests
             Assert.Equal("Version 1.0 (" + built + ")", Control<TextBlock>(phone, "txtVersion").Text);
             Assert.Equal("- demo version -", Control<TextBlock>(phone, "versionType").Text);
             Assert.Equal(Visibility.Visible, Control<UIElement>(phone, "buy").Visibility);
-            foreach (string button in new[] { "btnBuy", "btnReview", "btnTweet", "btnSupport" })
+            foreach (string button in new[] { "btnBuy", "btnReview", "btnTweet", "btnSupport", "btnFeedback" })
                 phone.Do(button);
             Assert.Equal(new[] { "Marketplace: details of 00000000-0000-0000-0000-000000000000", "Marketplace: review of this application",
-                "Web browser: http://www.twitter.com/exampleaccount", "E-mail to info@support.example: Photo2Cloud Support Request" }, phone.Messages);
+                "Web browser: http://www.twitter.com/exampleaccount", "E-mail to info@support.example: Photo2Cloud Support Request",
+                "Web browser: http://feedback.example/" }, phone.Messages);
         }
 
         [Fact]

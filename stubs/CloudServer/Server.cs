@@ -17,7 +17,7 @@ namespace CloudServer
 {
     public sealed class Server : IDisposable
     {
-        private readonly HttpListener listener = new HttpListener();
+        private HttpListener listener = new HttpListener();
         private readonly List<Route> routes = new List<Route>();
 
         public string BaseUrl { get; private set; }
@@ -46,6 +46,8 @@ namespace CloudServer
                 }
                 catch (HttpListenerException) when (attempt < 50)
                 {
+                    // A failed start closes the listener: the next port needs a new one.
+                    server.listener = new HttpListener();
                 }
             }
             Task.Run(server.Loop);

@@ -470,6 +470,8 @@ namespace PhoneHost
         {
             Device.Shown -= OnShown;
             try { Get<ITransferService>().StopTransferService(); } catch { }
+            // The app's timer outlives this phone in the process: its rebuilds must not reach the next phone's data.
+            ((Photo2Cloud.Core.Models.TransferService)Get<ITransferService>()).RebuiltFinished = true;
             foreach (BackgroundTransferRequest request in BackgroundTransferService.Requests.ToList())
                 BackgroundTransferService.Remove(request);
             if (Cloud != null)

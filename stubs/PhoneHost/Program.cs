@@ -24,6 +24,7 @@ namespace PhoneHost
             {
                 Console.WriteLine("Photo2Cloud on the phone stand-in" + (phone.Cloud != null ? "; cloud stand-in at " + phone.Cloud.BaseUrl : ""));
                 Console.WriteLine(Help);
+                Quiet(phone);
                 object shown = null;
                 while (true)
                 {
@@ -42,6 +43,7 @@ namespace PhoneHost
                     try
                     {
                         Run(phone, words);
+                        Quiet(phone);
                     }
                     catch (Exception ex)
                     {
@@ -50,6 +52,37 @@ namespace PhoneHost
                         Console.WriteLine("! " + ex.Message);
                     }
                 }
+            }
+        }
+
+        /// <summary>
+        /// Waits, as a user looks at the phone, until the screen has stayed the same and not busy
+        /// for half a second (at most 30 seconds), so that typed commands act on what they see.
+        /// </summary>
+        private static void Quiet(Phone phone)
+        {
+            object screen = null;
+            DateTime still = DateTime.Now, end = DateTime.Now.AddSeconds(30);
+            while (DateTime.Now < end)
+            {
+                bool busy = false;
+                object now = null;
+                phone.Ui(() =>
+                {
+                    now = phone.Screen;
+                    PropertyInfo property = now == null ? null : now.GetType().GetProperty("IsBusy");
+                    busy = property != null && property.PropertyType == typeof(bool) && (bool)property.GetValue(now);
+                });
+                if (busy || !ReferenceEquals(now, screen))
+                {
+                    if (!ReferenceEquals(now, screen))
+                        Describe(phone); // as the page's bindings read the new screen
+                    screen = now;
+                    still = DateTime.Now;
+                }
+                else if (DateTime.Now - still > TimeSpan.FromMilliseconds(500))
+                    return;
+                System.Threading.Thread.Sleep(50);
             }
         }
 

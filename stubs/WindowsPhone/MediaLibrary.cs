@@ -1,6 +1,7 @@
 // Stand-in for the phone's picture library (Microsoft.Xna.Framework.Media), read from the folder that
 // the setting PHOTO2CLOUD_PICTURES names, looked up on each use: each sub-folder is an album and each
-// image file in it a picture (Date = the file's last write time, size from the image header).
+// image file in it a picture (Date = the file's last write time, size from the image header). Image
+// files in folders below an album belong to it too, so an album can list one name twice, as the phone's can.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -69,7 +70,7 @@ namespace Microsoft.Xna.Framework.Media
             get
             {
                 if (pictures == null)
-                    pictures = new PictureCollection(Entries(Directory.GetFiles)
+                    pictures = new PictureCollection(Entries(f => Directory.GetFiles(f, "*", SearchOption.AllDirectories))
                         .Where(f => imageExtensions.Contains(Path.GetExtension(f).ToLowerInvariant()))
                         .Select(f => new Picture(f)));
                 return pictures;

@@ -680,10 +680,9 @@ namespace Photo2Cloud.Core
         public BackgroundTransferRequest PrepareTransfer(Account account, Album album, string fileName, Stream file)
         {
             DateTime x = DateTime.Now;
-            // The tag is the local time to hundredths of a second, for example 14:05:09.37 ends in
-            // "14050937", giving 16 digits in all. It names both the stored file and the transfer.
-            // Two uploads to one album within the same hundredth would share a path.
-            string tag = x.ToString("yyyyMMddHHmmssff");
+            // The tag is the local time to the tenth of a microsecond, 21 digits in all. It names
+            // both the stored file and the transfer, so each upload gets a path of its own.
+            string tag = x.ToString("yyyyMMddHHmmssfffffff");
 
             using (var isoStore = System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication())
             {

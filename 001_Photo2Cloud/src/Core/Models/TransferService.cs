@@ -910,10 +910,10 @@ namespace Photo2Cloud.Core.Models
                             List<Album> storedAlbums = Photo2Cloud.DL.Photo2Cloud.GetAlbums(album.Name).ToList();
                             if (storedAlbums.Count > 0)
                             {
-                                // The order by date, then name, is meant to match the upload-name
-                                // order of the stored rows. The merge below depends on both lists
-                                // being in the same order.
-                                List<Picture> mPhotos = album.Pictures.OrderBy(x => x.Date).ThenBy(x => x.Name).ToList();
+                                // Ordered by upload name (date to the second, then name), the order
+                                // of the stored rows. The merge below depends on both lists being in
+                                // the same order.
+                                List<Picture> mPhotos = album.Pictures.OrderBy(x => x.Date.ToString("yyyyMMdd_HHmmss_") + x.Name).ToList();
 
                                 foreach (Album storedAlbum in storedAlbums)
                                 {

@@ -9,7 +9,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using System.Web;
 
 namespace CloudServer
@@ -229,7 +228,7 @@ namespace CloudServer
             string user = User(s, call);
             if (user == null)
                 return;
-            Dictionary<string, Part> form = Multipart(call);
+            Dictionary<string, Part> form = call.Multipart();
             Part file = form.Values.FirstOrDefault(p => p.FileName != null);
             if (file == null)
             {
@@ -253,55 +252,6 @@ namespace CloudServer
                     ["total_count"] = 1, ["entries"] = new[] { Full(data, node) }
                 }));
             }
-        }
-
-        private sealed class Part
-        {
-            public string FileName;
-            public byte[] Data;
-        }
-
-        private static Dictionary<string, Part> Multipart(Call call)
-        {
-            var parts = new Dictionary<string, Part>();
-            Match type = Regex.Match(call.Headers["Content-Type"] ?? "", "boundary=\"?([^\";]+)");
-            if (!type.Success)
-                return parts;
-            byte[] body = call.Body;
-            byte[] delimiter = Encoding.ASCII.GetBytes("--" + type.Groups[1].Value);
-            byte[] blank = Encoding.ASCII.GetBytes("\r\n\r\n");
-            int at = IndexOf(body, delimiter, 0);
-            while (at >= 0)
-            {
-                int start = at + delimiter.Length + 2;
-                int next = IndexOf(body, delimiter, start);
-                int headEnd = IndexOf(body, blank, start);
-                if (next < 0 || headEnd < 0 || headEnd > next)
-                    break;
-                string head = Encoding.UTF8.GetString(body, start, headEnd - start);
-                string name = Regex.Match(head, "\\bname=\"([^\"]*)\"").Groups[1].Value;
-                Match fileName = Regex.Match(head, "filename=\"([^\"]*)\"");
-                parts[name] = new Part
-                {
-                    FileName = fileName.Success ? fileName.Groups[1].Value : null,
-                    Data = body.AsSpan(headEnd + blank.Length, next - 2 - headEnd - blank.Length).ToArray()
-                };
-                at = next;
-            }
-            return parts;
-        }
-
-        private static int IndexOf(byte[] data, byte[] find, int from)
-        {
-            for (int i = from; i <= data.Length - find.Length; i++)
-            {
-                int j = 0;
-                while (j < find.Length && data[i + j] == find[j])
-                    j++;
-                if (j == find.Length)
-                    return i;
-            }
-            return -1;
         }
     }
 }

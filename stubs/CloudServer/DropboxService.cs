@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 
@@ -141,9 +140,10 @@ namespace CloudServer
                     return;
                 string path = Uri.UnescapeDataString(call.Route["path"]);
                 Node folder = Resolve(data, access.User, path);
-                string fileName;
-                byte[] bytes = FilePart(call, out fileName);
-                fileName = call.Query["file"] ?? fileName;
+                Part part;
+                call.Multipart().TryGetValue("file", out part);
+                byte[] bytes = part == null ? null : part.Data;
+                string fileName = call.Query["file"] ?? (part == null ? null : part.FileName);
                 if (bytes == null || string.IsNullOrEmpty(fileName))
                 {
                     call.Json(400, Error("Expected a multipart/form-data body with a 'file' part"));
@@ -262,38 +262,6 @@ namespace CloudServer
             if (bytes < 1024 * 1024)
                 return (bytes / 1024.0).ToString("0.#", CultureInfo.InvariantCulture) + " KB";
             return (bytes / 1048576.0).ToString("0.#", CultureInfo.InvariantCulture) + " MB";
-        }
-
-        /// <summary>The bytes and file name of the "file" part of a multipart/form-data body.</summary>
-        private static byte[] FilePart(Call call, out string fileName)
-        {
-            fileName = null;
-            string type = call.Headers["Content-Type"] ?? "";
-            int at = type.IndexOf("boundary=", StringComparison.OrdinalIgnoreCase);
-            if (at < 0)
-                return null;
-            byte[] body = call.Body;
-            byte[] delimiter = Encoding.ASCII.GetBytes("--" + type.Substring(at + 9).Trim('"'));
-            // Latin-1 keeps one char per byte, so text positions are byte positions.
-            string text = Encoding.Latin1.GetString(body);
-            string mark = Encoding.Latin1.GetString(delimiter);
-            for (int start = text.IndexOf(mark, StringComparison.Ordinal); start >= 0; )
-            {
-                int next = text.IndexOf("\r\n" + mark, start + mark.Length, StringComparison.Ordinal);
-                if (next < 0)
-                    return null;
-                int headEnd = text.IndexOf("\r\n\r\n", start, StringComparison.Ordinal);
-                string head = headEnd > 0 && headEnd < next ? text.Substring(start, headEnd - start) : "";
-                if (head.Contains("name=\"file\""))
-                {
-                    int fn = head.IndexOf("filename=\"", StringComparison.Ordinal);
-                    if (fn >= 0)
-                        fileName = Encoding.UTF8.GetString(body, fn + start + 10, head.IndexOf('"', fn + 10) - fn - 10);
-                    return body.Skip(headEnd + 4).Take(next - headEnd - 4).ToArray();
-                }
-                start = next + 2;
-            }
-            return null;
         }
     }
 }

@@ -11,7 +11,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 
 namespace CloudServer
 {
@@ -148,8 +147,8 @@ namespace CloudServer
 
             s.On("api.flickr.com", "POST", "/services/upload/?", call =>
             {
-                Dictionary<string, byte[]> form = Multipart(call);
-                Dictionary<string, string> p = form.Where(f => f.Key != "photo").ToDictionary(f => f.Key, f => Encoding.UTF8.GetString(f.Value));
+                Dictionary<string, Part> form = call.Multipart();
+                Dictionary<string, string> p = form.Where(f => f.Key != "photo").ToDictionary(f => f.Key, f => Encoding.UTF8.GetString(f.Value.Data));
                 string message;
                 int code = Check(p, out message);
                 Grant grant = data.Find("token", Get(p, "auth_token"));
@@ -167,7 +166,7 @@ namespace CloudServer
                     call.Reply(200, "text/xml", Rsp("fail", "<err code=\"" + code + "\" msg=\"" + message + "\" />"));
                 else
                 {
-                    byte[] photo = form["photo"];
+                    byte[] photo = form["photo"].Data;
                     Node node = data.Add(new Node { ParentId = "0", Name = Get(p, "title"), Size = photo.Length, Blob = s.Store.SaveBlob(photo), User = grant.User });
                     node.Extra["kind"] = "photo";
                     s.Store.Save();
@@ -271,29 +270,6 @@ namespace CloudServer
             if (dates)
                 photo["dateupload"] = new DateTimeOffset(DateTime.SpecifyKind(n.Modified, DateTimeKind.Utc)).ToUnixTimeSeconds().ToString();
             return photo;
-        }
-
-        /// <summary>The parts of a multipart/form-data body by name.</summary>
-        private static Dictionary<string, byte[]> Multipart(Call call)
-        {
-            var parts = new Dictionary<string, byte[]>();
-            string type = call.Headers["Content-Type"] ?? "";
-            int at = type.IndexOf("boundary=", StringComparison.Ordinal);
-            if (at < 0)
-                return parts;
-            string body = Encoding.Latin1.GetString(call.Body);
-            foreach (string part in body.Split(new[] { "--" + type.Substring(at + 9).Trim('"') }, StringSplitOptions.None))
-            {
-                int end = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
-                Match name = end < 0 ? Match.Empty : Regex.Match(part.Substring(0, end), "name=\"([^\"]*)\"");
-                if (!name.Success)
-                    continue;
-                string content = part.Substring(end + 4);
-                if (content.EndsWith("\r\n", StringComparison.Ordinal))
-                    content = content.Substring(0, content.Length - 2);
-                parts[name.Groups[1].Value] = Encoding.Latin1.GetBytes(content);
-            }
-            return parts;
         }
     }
 }

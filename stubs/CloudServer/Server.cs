@@ -115,6 +115,13 @@ namespace CloudServer
         }
     }
 
+    /// <summary>One part of a multipart/form-data body: its file name (null for a plain field) and bytes.</summary>
+    public sealed class Part
+    {
+        public string FileName;
+        public byte[] Data;
+    }
+
     /// <summary>
     /// One request as the service sees it: its original host, the path after it, the query, the
     /// headers and the body; and the ways to answer it.
@@ -171,6 +178,34 @@ namespace CloudServer
         public string Param(string name)
         {
             return Query[name] ?? Form[name];
+        }
+
+        /// <summary>The parts of a multipart/form-data body, by name.</summary>
+        public Dictionary<string, Part> Multipart()
+        {
+            var parts = new Dictionary<string, Part>();
+            Match boundary = Regex.Match(Headers["Content-Type"] ?? "", "boundary=\"?([^\";]+)");
+            if (!boundary.Success)
+                return parts;
+            // Latin-1 keeps one char per byte, so each part's bytes come back unchanged.
+            foreach (string part in Encoding.Latin1.GetString(Body).Split("--" + boundary.Groups[1].Value))
+            {
+                int end = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+                string head = end < 0 ? "" : part.Substring(0, end);
+                Match name = Regex.Match(head, "\\bname=\"([^\"]*)\"");
+                if (!name.Success)
+                    continue;
+                Match file = Regex.Match(head, "filename=\"([^\"]*)\"");
+                string content = part.Substring(end + 4);
+                if (content.EndsWith("\r\n", StringComparison.Ordinal))
+                    content = content.Substring(0, content.Length - 2);
+                parts[name.Groups[1].Value] = new Part
+                {
+                    FileName = file.Success ? Encoding.UTF8.GetString(Encoding.Latin1.GetBytes(file.Groups[1].Value)) : null,
+                    Data = Encoding.Latin1.GetBytes(content)
+                };
+            }
+            return parts;
         }
 
         public void Reply(int status, string contentType, string body)

@@ -7,7 +7,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -128,25 +127,21 @@ namespace CloudServer
                 Node parent = Folder(data, call);
                 if (parent == null)
                     return;
-                Match boundary = Regex.Match(call.Headers["Content-Type"] ?? "", "multipart/form-data;\\s*boundary=\"?([^\";]+)");
-                int head = boundary.Success ? IndexOf(call.Body, "--" + boundary.Groups[1].Value, 0) : -1;
-                int start = head < 0 ? -1 : IndexOf(call.Body, "\r\n\r\n", head);
-                int end = start < 0 ? -1 : IndexOf(call.Body, "\r\n--" + boundary.Groups[1].Value, start + 4);
-                Match name = end < 0 ? Match.Empty : Regex.Match(Encoding.UTF8.GetString(call.Body, head, start - head), "filename=\"?([^\";\r\n]+)");
-                if (!name.Success)
+                Part upload = call.Multipart().Values.FirstOrDefault(part => part.FileName != null);
+                if (upload == null)
                 {
                     ApiError(call, 400, "request_body_invalid", "The request entity body isn't a valid multipart/form-data request with a file.");
                     return;
                 }
-                Node file = Named(data, parent, name.Groups[1].Value);
+                Node file = Named(data, parent, upload.FileName);
                 if (file != null && file.IsFolder)
                 {
                     ApiError(call, 400, "resource_already_exists", "The resource couldn't be created because a resource named '" + file.Name + "' already exists.");
                     return;
                 }
                 if (file == null)
-                    file = Add(data, new Node { Id = NewId(data, "file", parent.User), ParentId = parent.Id, Name = name.Groups[1].Value, User = parent.User });
-                byte[] bytes = call.Body.Skip(start + 4).Take(end - start - 4).ToArray();
+                    file = Add(data, new Node { Id = NewId(data, "file", parent.User), ParentId = parent.Id, Name = upload.FileName, User = parent.User });
+                byte[] bytes = upload.Data;
                 file.Blob = s.Store.SaveBlob(bytes);
                 file.Size = bytes.Length;
                 file.Modified = DateTime.UtcNow;
@@ -248,20 +243,6 @@ namespace CloudServer
         private static long Size(ServiceData data, Node n)
         {
             return n.IsFolder ? data.Children(n.Id).Sum(c => Size(data, c)) : n.Size;
-        }
-
-        private static int IndexOf(byte[] body, string text, int from)
-        {
-            byte[] find = Encoding.UTF8.GetBytes(text);
-            for (int i = from; i <= body.Length - find.Length; i++)
-            {
-                int j = 0;
-                while (j < find.Length && body[i + j] == find[j])
-                    j++;
-                if (j == find.Length)
-                    return i;
-            }
-            return -1;
         }
 
         private static void Json(Call call, int status, object value)

@@ -3,7 +3,6 @@
 // image file in it a picture (Date = the file's last write time, size from the image header). Image
 // files in folders below an album belong to it too, so an album can list one name twice, as the phone's can.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
@@ -83,63 +82,19 @@ namespace Microsoft.Xna.Framework.Media
         }
     }
 
-    public sealed class PictureAlbumCollection : IEnumerable<PictureAlbum>
+    public sealed class PictureAlbumCollection : ReadOnlyCollection<PictureAlbum>
     {
-        private readonly List<PictureAlbum> albums;
-
         internal PictureAlbumCollection(IEnumerable<PictureAlbum> albums)
+            : base(albums.ToList())
         {
-            this.albums = albums.ToList();
-        }
-
-        public int Count
-        {
-            get { return albums.Count; }
-        }
-
-        public PictureAlbum this[int index]
-        {
-            get { return albums[index]; }
-        }
-
-        public IEnumerator<PictureAlbum> GetEnumerator()
-        {
-            return albums.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 
-    public sealed class PictureCollection : IEnumerable<Picture>
+    public sealed class PictureCollection : ReadOnlyCollection<Picture>
     {
-        private readonly List<Picture> pictures;
-
         internal PictureCollection(IEnumerable<Picture> pictures)
+            : base(pictures.ToList())
         {
-            this.pictures = pictures.ToList();
-        }
-
-        public int Count
-        {
-            get { return pictures.Count; }
-        }
-
-        public Picture this[int index]
-        {
-            get { return pictures[index]; }
-        }
-
-        public IEnumerator<Picture> GetEnumerator()
-        {
-            return pictures.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 

@@ -55,11 +55,13 @@ public class GoogleTests
         Assert.Equal(3000, phone.Call(s => s.ListFolderItems(a.UserID, a)).Items.Single().Bytes);
     }
 
-    [Fact]
-    public void ExpiredAccountIsRefreshedSavedAndListed()
+    [Theory]
+    [InlineData("Picasa")]
+    [InlineData("Drive")]
+    public void ExpiredAccountIsRefreshedSavedAndListed(string type)
     {
         using var phone = Phone.Start();
-        Account a = phone.LinkAccount("Picasa");
+        Account a = phone.LinkAccount(type);
         string old = a.Token;
         a.Expires = DateTime.Now.AddMinutes(-1);
         Assert.NotNull(phone.Call(s => s.ListFolderItems(a.UserID, a)).Items);

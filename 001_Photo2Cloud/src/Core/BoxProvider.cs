@@ -310,7 +310,17 @@ namespace Photo2Cloud.Core
             request = (HttpWebRequest)Parameters[0];
             string folderId = (string)Parameters[1];
             string folderName = (string)Parameters[2];
-            Stream postStream = request.EndGetRequestStream(result);
+            Stream postStream;
+            try
+            {
+                postStream = request.EndGetRequestStream(result);
+            }
+            catch (WebException exc)
+            {
+                if (_ProviderError != null)
+                    HandleWebException(exc);
+                return;
+            }
 
             // CreateFolderViewModel refuses names with quotes or backslashes, so the name goes
             // into the JSON as it is.
@@ -425,12 +435,12 @@ namespace Photo2Cloud.Core
                     isoStore.CreateDirectory("/shared/transfers/" + album.ID);
                 }
 
-                IsolatedStorageFileStream fileStream = isoStore.CreateFile("/shared/transfers/" + album.ID + "/" + tag);
-                fileStream.Write(head, 0, head.Length);
-                CopyStream(file, fileStream);
-                fileStream.Write(tail, 0, tail.Length);
-                fileStream.Close();
-                fileStream.Dispose();
+                using (IsolatedStorageFileStream fileStream = isoStore.CreateFile("/shared/transfers/" + album.ID + "/" + tag))
+                {
+                    fileStream.Write(head, 0, head.Length);
+                    CopyStream(file, fileStream);
+                    fileStream.Write(tail, 0, tail.Length);
+                }
             }
 
             UriBuilder uri = new UriBuilder("https://api.box.com/2.0/files/content");

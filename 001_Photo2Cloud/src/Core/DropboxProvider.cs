@@ -404,7 +404,17 @@ namespace Photo2Cloud.Core
             object[] Parameters = (object[])result.AsyncState;
             request = (HttpWebRequest)Parameters[0];
             string path = (string)Parameters[1];
-            Stream postStream = request.EndGetRequestStream(result);
+            Stream postStream;
+            try
+            {
+                postStream = request.EndGetRequestStream(result);
+            }
+            catch (WebException exc)
+            {
+                if (_ProviderError != null)
+                    HandleWebException(exc);
+                return;
+            }
 
             byte[] byteArray = Encoding.UTF8.GetBytes("root=dropbox&path=" + auth.UrlEncode(path));
             postStream.Write(byteArray, 0, byteArray.Length);
@@ -521,12 +531,12 @@ namespace Photo2Cloud.Core
                 }
 
                 // Background uploads may only read files under /shared/transfers.
-                IsolatedStorageFileStream fileStream = isoStore.CreateFile("/shared/transfers/" + album.ID + "/" + tag);
-                WriteText(fileStream, "--" + boundary + "\r\nContent-Disposition: form-data; name=\"file\"; filename=\"" + fileName + "\"\r\nContent-Type: image/jpeg\r\n\r\n");
-                CopyStream(file, fileStream);
-                WriteText(fileStream, "\r\n--" + boundary + "--\r\n");
-                fileStream.Close();
-                fileStream.Dispose();
+                using (IsolatedStorageFileStream fileStream = isoStore.CreateFile("/shared/transfers/" + album.ID + "/" + tag))
+                {
+                    WriteText(fileStream, "--" + boundary + "\r\nContent-Disposition: form-data; name=\"file\"; filename=\"" + fileName + "\"\r\nContent-Type: image/jpeg\r\n\r\n");
+                    CopyStream(file, fileStream);
+                    WriteText(fileStream, "\r\n--" + boundary + "--\r\n");
+                }
             }
 
             UriBuilder uri = new UriBuilder("https://api-content.dropbox.com/1/files/dropbox" + EncodePath(album.FolderID));

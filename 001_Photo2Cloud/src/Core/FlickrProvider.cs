@@ -65,7 +65,11 @@ namespace Photo2Cloud.Core
         public void RequestAuthUrl()
         {
             if (!DeviceNetworkInformation.IsNetworkAvailable)
-                _ProviderError(this, "No network available! Please connect the device to the internet.");
+            {
+                if (_ProviderError != null)
+                    _ProviderError(this, "No network available! Please connect the device to the internet.");
+                return;
+            }
 
             if (_NavigateToUrl != null)
                 _NavigateToUrl(this, new Uri(Constants._Flickr_Auth));
@@ -77,7 +81,11 @@ namespace Photo2Cloud.Core
         public void GetAccountData()
         {
             if (!DeviceNetworkInformation.IsNetworkAvailable)
-                _ProviderError(this, "No network available! Please connect the device to the internet.");
+            {
+                if (_ProviderError != null)
+                    _ProviderError(this, "No network available! Please connect the device to the internet.");
+                return;
+            }
 
             // An empty frob means the user refused access on the sign-in page.
             if (this.AuthorizationCode.CompareTo("") == 0)
@@ -339,7 +347,17 @@ namespace Photo2Cloud.Core
         {
             object[] Parameters = (object[])result.AsyncState;
             HttpWebRequest request = (HttpWebRequest)Parameters[0];
-            Stream postStream = request.EndGetRequestStream(result);
+            Stream postStream;
+            try
+            {
+                postStream = request.EndGetRequestStream(result);
+            }
+            catch (WebException exc)
+            {
+                if (_ProviderError != null)
+                    HandleWebException(exc);
+                return;
+            }
 
             byte[] byteArray = Encoding.UTF8.GetBytes((string)Parameters[1]);
             postStream.Write(byteArray, 0, byteArray.Length);
@@ -508,12 +526,12 @@ namespace Photo2Cloud.Core
                 }
 
                 // Background uploads may only read files under /shared/transfers.
-                IsolatedStorageFileStream fileStream = isoStore.CreateFile("/shared/transfers/" + album.ID + "/" + tag);
-                fileStream.Write(headBytes, 0, headBytes.Length);
-                CopyStream(file, fileStream);
-                fileStream.Write(tailBytes, 0, tailBytes.Length);
-                fileStream.Close();
-                fileStream.Dispose();
+                using (IsolatedStorageFileStream fileStream = isoStore.CreateFile("/shared/transfers/" + album.ID + "/" + tag))
+                {
+                    fileStream.Write(headBytes, 0, headBytes.Length);
+                    CopyStream(file, fileStream);
+                    fileStream.Write(tailBytes, 0, tailBytes.Length);
+                }
             }
 
             BackgroundTransferRequest transferRequest = new BackgroundTransferRequest(new Uri(UploadUrl));

@@ -69,11 +69,13 @@ namespace Photo2Cloud.Core
         /// </summary>
         public void RequestAuthUrl()
         {
-            // This only reports the error and does not return, so the URL is still raised when the
-            // device is offline.
             if (!DeviceNetworkInformation.IsNetworkAvailable)
             {
-                this.providerError(this, "No network available! Please connect the device to the internet.");
+                if (this.providerError != null)
+                {
+                    this.providerError(this, "No network available! Please connect the device to the internet.");
+                }
+                return;
             }
             if (this.navigateToUrl != null)
             {
@@ -105,7 +107,11 @@ namespace Photo2Cloud.Core
         {
             if (!DeviceNetworkInformation.IsNetworkAvailable)
             {
-                this.providerError(this, "No network available! Please connect the device to the internet.");
+                if (this.providerError != null)
+                {
+                    this.providerError(this, "No network available! Please connect the device to the internet.");
+                }
+                return;
             }
             if (AuthorizationCode.CompareTo("") == 0)
             {
@@ -130,7 +136,19 @@ namespace Photo2Cloud.Core
         private void CallbackAccountStream(IAsyncResult result)
         {
             HttpWebRequest httpWebRequest = (HttpWebRequest)result.AsyncState;
-            Stream requestStream = httpWebRequest.EndGetRequestStream(result);
+            Stream requestStream;
+            try
+            {
+                requestStream = httpWebRequest.EndGetRequestStream(result);
+            }
+            catch (WebException ex)
+            {
+                if (this.providerError != null)
+                {
+                    this.HandleWebException(ex);
+                }
+                return;
+            }
             List<string> list = new List<string>
             {
                 "code=" + HttpUtility.UrlEncode(this.AuthorizationCode),
@@ -492,7 +510,19 @@ namespace Photo2Cloud.Core
             // refresh.
             this.request = (HttpWebRequest)array[0];
             Account account = (Account)array[1];
-            Stream requestStream = this.request.EndGetRequestStream(result);
+            Stream requestStream;
+            try
+            {
+                requestStream = this.request.EndGetRequestStream(result);
+            }
+            catch (WebException ex)
+            {
+                if (this.providerError != null)
+                {
+                    this.HandleWebException(ex);
+                }
+                return;
+            }
             List<string> list = new List<string>
             {
                 "client_id=" + HttpUtility.UrlEncode("YOUR_CLIENT_ID.apps.googleusercontent.com"),
@@ -541,6 +571,7 @@ namespace Photo2Cloud.Core
 
                     }
                 }
+                return;
             }
             catch (WebException ex)
             {
@@ -558,8 +589,6 @@ namespace Photo2Cloud.Core
                 }
                 return;
             }
-            // This is reached only after a successful refresh, so even a successful refresh ends
-            // by raising this error message.
             if (this.providerError != null)
             {
                 this.providerError(this, "We have encountered an unexpected error! Please try again.");
@@ -601,7 +630,19 @@ namespace Photo2Cloud.Core
             this.request = (HttpWebRequest)array[0];
             string folderName = (string)array[3];
             string access = (string)array[4];
-            Stream requestStream = this.request.EndGetRequestStream(result);
+            Stream requestStream;
+            try
+            {
+                requestStream = this.request.EndGetRequestStream(result);
+            }
+            catch (WebException ex)
+            {
+                if (this.providerError != null)
+                {
+                    this.HandleWebException(ex);
+                }
+                return;
+            }
             string entry = "<entry xmlns='http://www.w3.org/2005/Atom' xmlns:media='http://search.yahoo.com/mrss/' xmlns:gphoto='http://schemas.google.com/photos/2007'><title type='text'>"
                 +HttpUtility.HtmlEncode(folderName)
                 +"</title><summary type='text'></summary><gphoto:location></gphoto:location><gphoto:access>"
@@ -743,9 +784,15 @@ namespace Photo2Cloud.Core
                 // The file name is escaped so that it forms a single path segment. The same
                 // escaped path is used again in UploadLocation.
                 IsolatedStorageFileStream isolatedStorageFileStream = userStoreForApplication.CreateFile("/shared/transfers/" + album.ID + "/" + Uri.EscapeDataString(fileName));
-                this.CopyStream(file, isolatedStorageFileStream);
-                isolatedStorageFileStream.Close();
-                isolatedStorageFileStream.Dispose();
+                try
+                {
+                    this.CopyStream(file, isolatedStorageFileStream);
+                }
+                finally
+                {
+                    isolatedStorageFileStream.Close();
+                    isolatedStorageFileStream.Dispose();
+                }
             }
             UriBuilder uriBuilder = new UriBuilder("https://picasaweb.google.com/data/feed/api/user/" + account.UserID + "/albumid/" + album.FolderID);
             BackgroundTransferRequest backgroundTransferRequest = new BackgroundTransferRequest(uriBuilder.Uri);

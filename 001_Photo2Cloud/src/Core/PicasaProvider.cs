@@ -70,7 +70,11 @@ namespace Photo2Cloud.Core
         public void RequestAuthUrl()
         {
             if (!DeviceNetworkInformation.IsNetworkAvailable)
-                _ProviderError(this, "No network available! Please connect the device to the internet.");
+            {
+                if (_ProviderError != null)
+                    _ProviderError(this, "No network available! Please connect the device to the internet.");
+                return;
+            }
 
             // Without a NavigateToUrl subscriber, the sign-in address is never built.
             if (_NavigateToUrl != null)
@@ -98,7 +102,11 @@ namespace Photo2Cloud.Core
         public void GetAccountData()
         {
             if (!DeviceNetworkInformation.IsNetworkAvailable)
-                _ProviderError(this, "No network available! Please connect the device to the internet.");
+            {
+                if (_ProviderError != null)
+                    _ProviderError(this, "No network available! Please connect the device to the internet.");
+                return;
+            }
 
             // An empty authorization code means the user refused access on the sign-in page, so no
             // token request is sent.
@@ -122,7 +130,17 @@ namespace Photo2Cloud.Core
         private void CallbackAccountStream(IAsyncResult result)
         {
             HttpWebRequest request = (HttpWebRequest)result.AsyncState;
-            Stream postStream = request.EndGetRequestStream(result);
+            Stream postStream;
+            try
+            {
+                postStream = request.EndGetRequestStream(result);
+            }
+            catch (WebException exc)
+            {
+                if (_ProviderError != null)
+                    HandleWebException(exc);
+                return;
+            }
 
             List<String> parameters = new List<String>();
             // The same client ID and redirect URI as in RequestAuthUrl must be sent, or the code
@@ -465,7 +483,17 @@ namespace Photo2Cloud.Core
             // response is pending.
             request = (HttpWebRequest)Parameters[0];
             Account account = (Account)Parameters[1];
-            Stream postStream = request.EndGetRequestStream(result);
+            Stream postStream;
+            try
+            {
+                postStream = request.EndGetRequestStream(result);
+            }
+            catch (WebException exc)
+            {
+                if (_ProviderError != null)
+                    HandleWebException(exc);
+                return;
+            }
 
             List<String> parameters = new List<String>();
             parameters.Add("client_id=" + HttpUtility.UrlEncode("YOUR_GOOGLE_CLIENT_ID"));
@@ -561,9 +589,19 @@ namespace Photo2Cloud.Core
             Account account = (Account)Parameters[2];
             string folderName = (string)Parameters[3];
             string access = (string)Parameters[4];
-            Stream postStream = request.EndGetRequestStream(result);
+            Stream postStream;
+            try
+            {
+                postStream = request.EndGetRequestStream(result);
+            }
+            catch (WebException exc)
+            {
+                if (_ProviderError != null)
+                    HandleWebException(exc);
+                return;
+            }
 
-            string xml = "<entry xmlns='http://www.w3.org/2005/Atom' xmlns:media='http://search.yahoo.com/mrss/' xmlns:gphoto='http://schemas.google.com/photos/2007'><title type='text'>" + folderName + "</title><summary type='text'></summary><gphoto:location></gphoto:location><gphoto:access>" + access + "</gphoto:access><gphoto:timestamp>" + GenerateTimeStamp() + "</gphoto:timestamp><media:group><media:keywords></media:keywords></media:group><category scheme='http://schemas.google.com/g/2005#kind' term='http://schemas.google.com/photos/2007#album'></category></entry>";
+            string xml = "<entry xmlns='http://www.w3.org/2005/Atom' xmlns:media='http://search.yahoo.com/mrss/' xmlns:gphoto='http://schemas.google.com/photos/2007'><title type='text'>" + HttpUtility.HtmlEncode(folderName) + "</title><summary type='text'></summary><gphoto:location></gphoto:location><gphoto:access>" + access + "</gphoto:access><gphoto:timestamp>" + GenerateTimeStamp() + "</gphoto:timestamp><media:group><media:keywords></media:keywords></media:group><category scheme='http://schemas.google.com/g/2005#kind' term='http://schemas.google.com/photos/2007#album'></category></entry>";
 
             byte[] byteArray = Encoding.UTF8.GetBytes(xml);
 
@@ -701,9 +739,15 @@ namespace Photo2Cloud.Core
                 // Background uploads may only read files under /shared/transfers. The photo is
                 // therefore copied there, one folder per album ID, before the request is built.
                 IsolatedStorageFileStream fileStream = isoStore.CreateFile("/shared/transfers/" + album.ID + "/" + tag);
-                CopyStream(file, fileStream);
-                fileStream.Close();
-                fileStream.Dispose();
+                try
+                {
+                    CopyStream(file, fileStream);
+                }
+                finally
+                {
+                    fileStream.Close();
+                    fileStream.Dispose();
+                }
             }
 
             UriBuilder uri = new UriBuilder("https://picasaweb.google.com/data/feed/api/user/" + account.UserID + "/albumid/" + album.FolderID);

@@ -492,14 +492,14 @@ namespace Photo2Cloud.Core
                 if (!(isoStore.DirectoryExists("/shared/transfers/" + album.ID)))
                     isoStore.CreateDirectory("/shared/transfers/" + album.ID);
 
-                IsolatedStorageFileStream fileStream = isoStore.CreateFile(path);
-                byte[] head = Encoding.UTF8.GetBytes("--" + boundary + "\r\nContent-Disposition: form-data; name=\"file\"; filename=\"" + fileName + "\"\r\nContent-Type: application/octet-stream\r\n\r\n");
-                fileStream.Write(head, 0, head.Length);
-                CopyStream(file, fileStream);
-                byte[] tail = Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
-                fileStream.Write(tail, 0, tail.Length);
-                fileStream.Close();
-                fileStream.Dispose();
+                using (IsolatedStorageFileStream fileStream = isoStore.CreateFile(path))
+                {
+                    byte[] head = Encoding.UTF8.GetBytes("--" + boundary + "\r\nContent-Disposition: form-data; name=\"file\"; filename=\"" + fileName + "\"\r\nContent-Type: application/octet-stream\r\n\r\n");
+                    fileStream.Write(head, 0, head.Length);
+                    CopyStream(file, fileStream);
+                    byte[] tail = Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
+                    fileStream.Write(tail, 0, tail.Length);
+                }
             }
 
             BackgroundTransferRequest transferRequest = new BackgroundTransferRequest(new Uri(Constants._Skydrive_ApiServiceUri + album.FolderID + "/files"));

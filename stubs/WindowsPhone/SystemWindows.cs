@@ -298,7 +298,8 @@ namespace System.Windows.Threading
 {
     /// <summary>
     /// The phone's one UI thread, started on first use. Queued actions run one at a time in order;
-    /// an exception from one is printed to stderr and the thread goes on.
+    /// an exception from one, which would end the app on the phone, is printed to stderr and shown
+    /// on the phone stand-in, and the thread goes on.
     /// </summary>
     public sealed class Dispatcher
     {
@@ -337,6 +338,7 @@ namespace System.Windows.Threading
                 catch (Exception ex)
                 {
                     Console.Error.WriteLine(ex);
+                    PhoneStandIn.Device.Show("Unhandled exception: " + ex.Message);
                 }
             }
         }

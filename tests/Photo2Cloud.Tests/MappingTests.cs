@@ -86,6 +86,14 @@ namespace Photo2Cloud.Tests
             phone.Back();
             On.Screen<AccountViewModel>(phone);
             Assert.Single(Db.GetAllAlbums());
+
+            // back before the device albums have loaded
+            phone.Do("AddAlbum");
+            SelectAlbumViewModel early = On.Screen<SelectAlbumViewModel>(phone);
+            phone.Ui(() => { Assert.Null(early.Albums); early.BackKeyPressCommand.Execute(new System.ComponentModel.CancelEventArgs()); });
+            Assert.True(phone.WaitFor(() => early.Albums != null));
+            On.Screen<AccountViewModel>(phone);
+            Assert.DoesNotContain(phone.Messages, m => m.StartsWith("Unhandled exception"));
         }
 
         [Fact]

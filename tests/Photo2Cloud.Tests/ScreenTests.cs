@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
 using Microsoft.Phone.Shell;
 using Photo2Cloud.BL;
+using Photo2Cloud.Core.Interfaces;
 using Photo2Cloud.Core.ViewModels;
 using PhoneHost;
 using Xunit;
@@ -71,6 +75,10 @@ namespace Photo2Cloud.Tests
             phone.Do("Save");
             AccountsViewModel list = On.Screen<AccountsViewModel>(phone, v => v.Accounts.Count == 2);
             Assert.Equal(new[] { "my box", "my dropbox" }, list.Accounts.Select(a => a.Name));
+
+            // the account asked for goes, whichever account the cloud service holds (none here)
+            phone.Get<ITransferService>().DeleteAccount(list.Accounts[0].ID);
+            Assert.Equal("my dropbox", Assert.Single(Db.LoadAccounts()).Name);
         }
 
         [Fact]
@@ -159,6 +167,8 @@ namespace Photo2Cloud.Tests
         public void LogPagesFiltersResendsAndCleansForOneAlbumAndForAll()
         {
             using var phone = Phone.Start();
+            MainViewModel main = (MainViewModel)phone.Screen;
+            ICommand gotoLog = main.GotoLogCommand; // read once, as the page's binding does
             phone.LinkAccount("Box", name: "my box");
             Phone.AddPicture("Camera Roll", "a.jpg", On.Shot);
             Phone.AddPicture("Copy", "a.jpg", On.Shot);
@@ -199,7 +209,11 @@ namespace Photo2Cloud.Tests
             phone.Back();
             phone.Back();
             On.Screen<MainViewModel>(phone);
-            phone.Do("GotoLog");
+            phone.Ui(() => main.SelectionChangedCommand.Execute(new SelectionChangedEventArgs(new List<object>(), new List<object> { roll })));
+            Assert.Empty(On.Screen<LogViewModel>(phone).Log);
+            phone.Back();
+            On.Screen<MainViewModel>(phone);
+            phone.Ui(() => gotoLog.Execute(null));
             log = On.Screen<LogViewModel>(phone);
             Assert.Equal("u30", Assert.Single(log.Log).UploadName);
             phone.Do("CleanLog");

@@ -25,17 +25,17 @@ namespace Photo2Cloud.Core
             // give an empty string.
             double viewBytes = bytes / 1024.0;
 
-            if (viewBytes < 1048.0)
+            if (viewBytes < 1024.0)
             {
                 return string.Format("{0:#,##0.00} KB", viewBytes);
             }
             viewBytes = viewBytes / 1024.0;
-            if (viewBytes < 1048.0)
+            if (viewBytes < 1024.0)
             {
                 return string.Format("{0:#,##0.00} MB", viewBytes);
             }
             viewBytes = viewBytes / 1024.0;
-            if (viewBytes < 1048.0)
+            if (viewBytes < 1024.0)
             {
                 return string.Format("{0:#,##0.00} GB", viewBytes);
             }

@@ -14,8 +14,8 @@ namespace Photo2Cloud.Core.Interfaces
         public int ImageCount { get; set; }
 
         /// <summary>
-        /// A new BitmapImage is built from ThumbNail on every get. It returns null when there is no
-        /// thumbnail.
+        /// A new BitmapImage is built from ThumbNail on every get, read from its start. It returns
+        /// null when there is no thumbnail.
         /// </summary>
         public BitmapImage Image
         {
@@ -28,7 +28,7 @@ namespace Photo2Cloud.Core.Interfaces
                     return null;
                 }
                 BitmapImage bmp = new BitmapImage();
-               
+                ThumbNail.Seek(0, SeekOrigin.Begin);
                 bmp.SetSource(ThumbNail);
 
                 #endregion

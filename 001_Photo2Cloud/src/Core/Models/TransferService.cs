@@ -239,9 +239,7 @@ namespace Photo2Cloud.Core.Models
                     Photo2Cloud.DL.Photo2Cloud.DeleteItem<Album>(album.ID);
                 }
 
-                // The account row removed is the one held by the cloud service, not the one looked
-                // up by accountID.
-                Photo2Cloud.DL.Photo2Cloud.DeleteItem<Account>(this.Service.Account.ID);
+                Photo2Cloud.DL.Photo2Cloud.DeleteItem<Account>(accountID);
             }
         }
         #endregion
@@ -657,10 +655,16 @@ namespace Photo2Cloud.Core.Models
                                                             // The provider gets the open stream. It must have
                                                             // finished reading from it before this returns,
                                                             // because the stream is closed right after.
-                                                            BackgroundTransferRequest transferRequest = GetTransfer(newContents[i].album, newContents[i].content.UploadName, file);
-
-                                                            file.Close();
-                                                            file.Dispose();
+                                                            BackgroundTransferRequest transferRequest;
+                                                            try
+                                                            {
+                                                                transferRequest = GetTransfer(newContents[i].album, newContents[i].content.UploadName, file);
+                                                            }
+                                                            finally
+                                                            {
+                                                                file.Close();
+                                                                file.Dispose();
+                                                            }
 
                                                             // A null request is either an unknown account type
                                                             // or an expired token that was just refreshed. The
@@ -805,22 +809,34 @@ namespace Photo2Cloud.Core.Models
             {
                 Stream picture = p.GetImage();
 
-                using (IsolatedStorageFile storage = IsolatedStorageFile.GetUserStoreForApplication())
+                try
                 {
-                    if (storage.FileExists("/Thumbnails/" + albumID + "/" + p.Name))
-                        storage.DeleteFile("/Thumbnails/" + albumID + "/" + p.Name);
+                    using (IsolatedStorageFile storage = IsolatedStorageFile.GetUserStoreForApplication())
+                    {
+                        if (storage.FileExists("/Thumbnails/" + albumID + "/" + p.Name))
+                            storage.DeleteFile("/Thumbnails/" + albumID + "/" + p.Name);
 
-                    if (!storage.DirectoryExists("/Thumbnails/" + albumID))
-                        storage.CreateDirectory("/Thumbnails/" + albumID);
+                        if (!storage.DirectoryExists("/Thumbnails/" + albumID))
+                            storage.CreateDirectory("/Thumbnails/" + albumID);
 
-                    IsolatedStorageFileStream destination = storage.CreateFile("/Thumbnails/" + albumID + "/" + p.Name);
+                        IsolatedStorageFileStream destination = storage.CreateFile("/Thumbnails/" + albumID + "/" + p.Name);
 
-                    CopyStream(picture, destination);
-                    destination.Close();
-                    destination.Dispose();
+                        try
+                        {
+                            CopyStream(picture, destination);
+                        }
+                        finally
+                        {
+                            destination.Close();
+                            destination.Dispose();
+                        }
+                    }
                 }
-                picture.Close();
-                picture.Dispose();
+                finally
+                {
+                    picture.Close();
+                    picture.Dispose();
+                }
 
                 // The size comes from a fresh stream and not from the copied one.
                 Stream file = p.GetImage();

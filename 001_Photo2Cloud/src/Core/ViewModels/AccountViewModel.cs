@@ -19,8 +19,8 @@ namespace Photo2Cloud.Core.ViewModels
 {
     /// <summary>
     /// Edits the account held in Service.Account and lists its album mappings. The constructor
-    /// subscribes to AlbumsRefreshed, and SaveAccount and BackKeyPress unsubscribe before they
-    /// close the view.
+    /// subscribes to AlbumsRefreshed, and SaveAccount, BackKeyPress and DeleteAccount unsubscribe
+    /// before they close the view.
     /// </summary>
     public class AccountViewModel : MvxViewModel,
         IMvxServiceConsumer<ICloudService>, IMvxServiceConsumer<ITransferService>
@@ -420,6 +420,7 @@ namespace Photo2Cloud.Core.ViewModels
                     this.InvokeOnMainThread(() =>
                     {
                         IsBusy = false;
+                        TransferService.AlbumsRefreshed -= TransferService_AlbumsRefreshed;
                         Service.Account = null;
                         this.RequestClose(this);
                     });

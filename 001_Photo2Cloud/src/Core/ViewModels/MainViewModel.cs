@@ -247,8 +247,8 @@ namespace Photo2Cloud.Core.ViewModels
             // only be changed on the UI thread.
             InvokeOnMainThread(() =>
                                    {
-                                       FirePropertyChanged(() => ServiceStarting);
                                        ModifyQueue(e);
+                                       FirePropertyChanged(() => ServiceStarting);
                                    });
         }
 
@@ -327,10 +327,8 @@ namespace Photo2Cloud.Core.ViewModels
         {
             get
             {
-                // Runs each time the binding reads the command, not when it is executed, clearing
-                // the album so the log page shows every entry.
-                Service.Album = null;
-                return new MvxRelayCommand<Type>((Type type) => RequestNavigate(typeof(LogViewModel)));
+                // Clears the album when the command runs, so the log page shows every entry.
+                return new MvxRelayCommand<Type>((Type type) => { Service.Album = null; RequestNavigate(typeof(LogViewModel)); });
             }
         }
         private Object _selectedItem;
@@ -677,6 +675,8 @@ namespace Photo2Cloud.Core.ViewModels
             FirePropertyChanged(() => ServiceIcon);
             FirePropertyChanged(() => currentStatus);
             FirePropertyChanged(() => ServiceStarting);
+            FirePropertyChanged(() => IdleOpacity);
+            FirePropertyChanged(() => IdleText);
         }
         public Visibility ServiceStartVis
         {

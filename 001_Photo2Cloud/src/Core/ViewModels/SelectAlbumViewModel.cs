@@ -61,8 +61,9 @@ namespace Photo2Cloud.Core.ViewModels
 																					FirePropertyChanged(() => Albums);
 																					// Selects the first album for a mapping without a
 																					// name, otherwise the album whose name matches; when
-																					// none matches, SelectedIndex stays -1.
-																					if (Albums.Count>0)
+																					// none matches, SelectedIndex stays -1. Nothing is
+																					// selected once the screen has closed.
+																					if (Albums.Count>0 && Service.Album!=null)
 																					{
 																						if (Service.Album.AlbumName=="")
 																						{

@@ -134,12 +134,19 @@ namespace Photo2Cloud.Core.Models.Structures
                             isFile.Close();isFile.Dispose();
 
                             // BitmapImage must be created and set on the UI thread, so decoding
-                            // and the change notice are dispatched there.
+                            // and the change notice are dispatched there. An image that does not
+                            // decode leaves Image unchanged.
                             Deployment.Current.Dispatcher.BeginInvoke(()=>{
-                                _image = new BitmapImage();
-                                _image.CreateOptions = BitmapCreateOptions.BackgroundCreation;
-                                _image.SetSource(ms);
-                                NotifyPropertyChanged("Image");
+                                try
+                                {
+                                    BitmapImage image = new BitmapImage();
+                                    image.CreateOptions = BitmapCreateOptions.BackgroundCreation;
+                                    image.SetSource(ms);
+                                    _image = image;
+                                    NotifyPropertyChanged("Image");
+                                }
+                                catch (Exception)
+                                { }
                             });
                         }
                     }

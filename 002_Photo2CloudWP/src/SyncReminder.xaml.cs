@@ -79,6 +79,9 @@ namespace Photo2Cloud.WP
                         case 0:
                             reminder.RecurrenceType = RecurrenceInterval.Daily;
                             reminder.BeginTime = dtStarTime.Value.Value;
+                            // A time that has already passed today starts tomorrow.
+                            if (reminder.BeginTime < DateTime.Now)
+                                reminder.BeginTime = reminder.BeginTime.AddDays(1);
                             reccurenceList.Visibility = Visibility.Collapsed;
                             dayOfTheWeekList.Visibility = Visibility.Collapsed;
                             break;
@@ -87,12 +90,15 @@ namespace Photo2Cloud.WP
                             DateTime dt = dtStarTime.Value.Value;
                             // Moves forward at most six days until the weekday name equals the
                             // picked one. Example: start Tuesday, picked Friday, three days are
-                            // added. The i = 7 assignment ends the loop on a match.
+                            // added. The i = 7 assignment ends the loop on a match. Today's
+                            // weekday at a time already passed moves on a week.
                             for(int i = 0; i < 7; i ++)
                                 if(CultureInfo.CurrentCulture.DateTimeFormat.DayNames[(int)dt.DayOfWeek] == dayOfTheWeekList.SelectedValue)
                                     i = 7;
                                 else
                                     dt = dt.AddDays(1);
+                            if (dt < DateTime.Now)
+                                dt = dt.AddDays(7);
 
                             reminder.BeginTime = dt;
                             reccurenceList.Visibility = Visibility.Collapsed;
@@ -105,26 +111,13 @@ namespace Photo2Cloud.WP
                             // occurrence of the picked weekday.
                             if(reccurenceList.SelectedIndex == 4)
                             {
-                                // If this month's day has already passed, the next month is used.
-                                // December rolls to January of the next year. A day that does not
-                                // exist in the target month (such as 31 in a 30-day month) makes
-                                // the DateTime constructor throw, and the catch in OnNavigatedFrom
-                                // swallows it.
-                                if(date.Day > dayNumber.Value)
-                                {
-                                    if (date.Month < 12)
-                                    {
-                                        date = new DateTime(date.Year, date.Month + 1, (int)dayNumber.Value, date.Hour, date.Minute, 0);
-                                    }
-                                    else
-                                    {
-                                        date = new DateTime(date.Year + 1, 1, (int)dayNumber.Value, date.Hour, date.Minute, 0);
-                                    }
-                                }
-                                else
-                                {
-                                    date = new DateTime(date.Year, date.Month, (int)dayNumber.Value, date.Hour, date.Minute, 0);
-                                }
+                                // The first month from this one on that has the day, at a time not
+                                // yet passed. December rolls to January of the next year; day 31
+                                // skips the 30-day months.
+                                date = new DateTime(date.Year, date.Month, 1, date.Hour, date.Minute, 0);
+                                while ((int)dayNumber.Value > DateTime.DaysInMonth(date.Year, date.Month) || date.AddDays((int)dayNumber.Value - 1) < DateTime.Now)
+                                    date = date.AddMonths(1);
+                                date = date.AddDays((int)dayNumber.Value - 1);
                             }
                             else
                             {
@@ -157,13 +150,12 @@ namespace Photo2Cloud.WP
                             dayOfTheWeekList.Visibility = Visibility.Visible;
                             break;
                     }
-                    // The confirmation is shown before Add, so it still appears if Add then
-                    // throws.
-                    MessageBox.Show("The reminder was set. The next activation will be: " + reminder.BeginTime.ToString());
                     reminder.Title = "Syncronize your albums";
                     reminder.Content = (string)IsolatedStorageSettings.ApplicationSettings["ReminderText"];
                     reminder.NavigationUri = new Uri("/Views/MainPage.xaml", UriKind.Relative);
                     ScheduledActionService.Add(reminder);
+                    // The confirmation is shown only once Add has scheduled the reminder.
+                    MessageBox.Show("The reminder was set. The next activation will be: " + reminder.BeginTime.ToString());
                 }
             }
         }
@@ -268,7 +260,7 @@ namespace Photo2Cloud.WP
 
         /// <summary>
         /// Saves the page state and rebuilds the reminder whenever the user leaves the page. A
-        /// failure in either step is silently ignored.
+        /// failure in either step is shown to the user.
         /// </summary>
         protected override void OnNavigatedFrom(System.Windows.Navigation.NavigationEventArgs e)
         {
@@ -281,7 +273,10 @@ namespace Photo2Cloud.WP
                 IsolatedStorageSettings.ApplicationSettings.Save();
                 ResetReminder();
             }
-            catch { } 
+            catch (Exception ex)
+            {
+                MessageBox.Show("The reminder could not be set: " + ex.Message);
+            }
         }
 
         private void reminderList_SelectionChanged(object sender, SelectionChangedEventArgs e)

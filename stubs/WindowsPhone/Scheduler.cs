@@ -52,9 +52,11 @@ namespace Microsoft.Phone.Scheduler
                 return Load().OfType<T>().ToList();
         }
 
-        /// <summary>A name already scheduled is refused, as on the phone.</summary>
+        /// <summary>A name already scheduled, or a begin time already past, is refused, as on the phone.</summary>
         public static void Add(ScheduledAction action)
         {
+            if (action.BeginTime < DateTime.Now)
+                throw new InvalidOperationException("BeginTime must be later than the current time.");
             lock (gate)
             {
                 List<Reminder> reminders = Load();

@@ -56,26 +56,30 @@ namespace Photo2Cloud.Tests
             Assert.False(Control<ToggleSwitch>(phone, "chkEnableReminder").IsChecked);
         }
 
+        // Midnight has always passed today, so the reminder starts tomorrow.
         [Fact]
         public void DailyReminderIsSetWithItsTextOnLeaving()
         {
             using var phone = Phone.Start();
-            Reminder r = SetReminder(phone, 0, "10:00", "txtContent", "Sync now");
+            Reminder r = SetReminder(phone, 0, "00:00", "txtContent", "Sync now");
             Assert.Equal(RecurrenceInterval.Daily, r.RecurrenceType);
-            Assert.Equal(DateTime.Today.AddHours(10), r.BeginTime);
+            Assert.Equal(DateTime.Today.AddDays(1), r.BeginTime);
             Assert.Equal("Sync now", r.Content);
             Assert.Equal("Sync now", IsolatedStorageSettings.ApplicationSettings["ReminderText"]);
             Assert.Contains("The reminder was set. The next activation will be: " + r.BeginTime, phone.Messages);
         }
 
-        [Fact]
-        public void WeeklyReminderTakesTheNextPickedWeekday()
+        // (0, 7): today's weekday at midnight has passed, so a week on.
+        [Theory]
+        [InlineData(3, 3)]
+        [InlineData(0, 7)]
+        public void WeeklyReminderTakesTheNextPickedWeekday(int weekdayAhead, int daysAhead)
         {
             using var phone = Phone.Start();
-            DateTime day = DateTime.Today.AddDays(3);
-            Reminder r = SetReminder(phone, 1, "10:00", "dayOfTheWeekList", ((int)day.DayOfWeek).ToString());
+            DayOfWeek weekday = DateTime.Today.AddDays(weekdayAhead).DayOfWeek;
+            Reminder r = SetReminder(phone, 1, weekdayAhead == 0 ? "00:00" : "10:00", "dayOfTheWeekList", ((int)weekday).ToString());
             Assert.Equal(RecurrenceInterval.Weekly, r.RecurrenceType);
-            Assert.Equal(day.AddHours(10), r.BeginTime);
+            Assert.Equal(DateTime.Today.AddDays(daysAhead).AddHours(weekdayAhead == 0 ? 0 : 10), r.BeginTime);
         }
 
         // (0, 0, "00:00"): the first of today's weekday at midnight is always past, so next month's.
@@ -94,15 +98,22 @@ namespace Photo2Cloud.Tests
             Assert.Equal(expected, r.BeginTime);
         }
 
+        // Day 0 stands for today's day, at midnight, which has passed; day 31 skips the shorter months.
         [Theory]
         [InlineData(1)]
         [InlineData(28)]
+        [InlineData(0)]
+        [InlineData(31)]
         public void MonthlyDayIsThisMonthsOrWhenPastNextMonths(int day)
         {
             using var phone = Phone.Start();
-            DateTime month = DateTime.Today.Day > day ? ThisMonth.AddMonths(1) : ThisMonth;
-            Reminder r = SetReminder(phone, 2, "10:00", "reccurenceList", "4", "dayNumber", day.ToString());
-            Assert.Equal(new DateTime(month.Year, month.Month, day, 10, 0, 0), r.BeginTime);
+            day = day == 0 ? DateTime.Today.Day : day;
+            string time = day == DateTime.Today.Day ? "00:00" : "10:00";
+            DateTime month = ThisMonth;
+            while (day > DateTime.DaysInMonth(month.Year, month.Month) || month.AddDays(day - 1).Add(TimeSpan.Parse(time)) < DateTime.Now)
+                month = month.AddMonths(1);
+            Reminder r = SetReminder(phone, 2, time, "reccurenceList", "4", "dayNumber", day.ToString());
+            Assert.Equal(month.AddDays(day - 1).Add(TimeSpan.Parse(time)), r.BeginTime);
         }
 
         [Fact]

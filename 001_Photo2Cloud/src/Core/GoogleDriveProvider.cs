@@ -79,7 +79,7 @@ namespace Photo2Cloud.Core
             }
             if (this.navigateToUrl != null)
             {
-                List<string> list = new List<string>
+                List<string> parameters = new List<string>
                 {
                     "scope=" + HttpUtility.UrlEncode("https://docs.google.com/feeds/ https://docs.googleusercontent.com/ https://www.googleapis.com/auth/userinfo.email https://www.googleapis.com/auth/userinfo.profile"),
                     "client_id=" + HttpUtility.UrlEncode("YOUR_CLIENT_ID.apps.googleusercontent.com"),
@@ -89,7 +89,7 @@ namespace Photo2Cloud.Core
                 UriBuilder uriBuilder = new UriBuilder("https://accounts.google.com/o/oauth2/auth");
                 // Each value is encoded before joining, so the spaces between scopes survive as
                 // one scope parameter.
-                uriBuilder.Query = string.Join("&", list.ToArray());
+                uriBuilder.Query = string.Join("&", parameters.ToArray());
 
                 if (this.navigateToUrl != null)
                 {
@@ -149,7 +149,7 @@ namespace Photo2Cloud.Core
                 }
                 return;
             }
-            List<string> list = new List<string>
+            List<string> parameters = new List<string>
             {
                 "code=" + HttpUtility.UrlEncode(this.AuthorizationCode),
                 "client_id=" + HttpUtility.UrlEncode("YOUR_CLIENT_ID.apps.googleusercontent.com"),
@@ -157,7 +157,7 @@ namespace Photo2Cloud.Core
                 "grant_type=" + HttpUtility.UrlEncode("authorization_code"),
                 "client_secret=" + HttpUtility.UrlEncode("YOUR_CLIENT_SECRET")
             };
-            byte[] bytes = Encoding.UTF8.GetBytes(string.Join("&", list.ToArray()));
+            byte[] bytes = Encoding.UTF8.GetBytes(string.Join("&", parameters.ToArray()));
             requestStream.Write(bytes, 0, bytes.Length);
             // The stream must be closed before BeginGetResponse, or the body is not sent.
             requestStream.Close();
@@ -203,7 +203,7 @@ namespace Photo2Cloud.Core
                         // example, an "expires_in" of "3600" received at 10:00 gives an Expires of
                         // 11:00. int.Parse throws on a missing value, and that lands in the
                         // generic catch.
-                        account.Expires = DateTime.Now.Add(TimeSpan.FromSeconds((double)int.Parse(googleAuthorizationCode.ExpiresIn)));
+                        account.Expires = DateTime.Now.Add(TimeSpan.FromSeconds(int.Parse(googleAuthorizationCode.ExpiresIn)));
                         // Name and UserID stay empty until the profile call fills them.
                         this.GetUserProfile(account);
                     }
@@ -382,7 +382,7 @@ namespace Photo2Cloud.Core
                     return;
                 }
                 WebRequest webRequest = (WebRequest)state[0];
-                string text = (string)state[1];
+                string folderId = (string)state[1];
                 Account account = (Account)state[2];
 
                 HttpWebResponse httpWebResponse = (HttpWebResponse)webRequest.EndGetResponse(asyncResult);
@@ -398,12 +398,12 @@ namespace Photo2Cloud.Core
 
                         DataContractJsonSerializer dataContractJsonSerializer = new DataContractJsonSerializer(typeof(PicasaRoot));
                         PicasaRoot picasaRoot = dataContractJsonSerializer.ReadObject(responseStream) as PicasaRoot;
-                        List<Item> list = new List<Item>();
+                        List<Item> items = new List<Item>();
                         // Not at the root, so the entries are photos. A "..." back entry pointing
                         // to the root comes first.
-                        if (text != account.UserID)
+                        if (folderId != account.UserID)
                         {
-                            list.Add(new Item
+                            items.Add(new Item
                             {
                                 Id = account.UserID,
                                 Name = "...",
@@ -416,7 +416,7 @@ namespace Photo2Cloud.Core
                             {
                                 foreach (PicasaItem current in picasaRoot.data.items)
                                 {
-                                    list.Add(new Item
+                                    items.Add(new Item
                                     {
                                         Id = current.id,
                                         Name = current.title,
@@ -440,7 +440,7 @@ namespace Photo2Cloud.Core
                             {
                                 foreach (PicasaItem current in picasaRoot.data.items)
                                 {
-                                    list.Add(new Item
+                                    items.Add(new Item
                                     {
                                         Id = current.id,
                                         Name = current.title,
@@ -458,13 +458,13 @@ namespace Photo2Cloud.Core
 
                         // false sorts before true, so the ordering is by Is_Folder and then by
                         // name within each group.
-                        list = list.OrderBy(x => x.Is_Folder).ThenBy(x => x.Name).ToList();
+                        items = items.OrderBy(x => x.Is_Folder).ThenBy(x => x.Name).ToList();
 
                         if(this.itemsReceived != null)
                         {
                             // Album views are titled with the album's title. The root view uses a
                             // fixed title.
-                            this.itemsReceived(this, list, text, account, (text!= account.UserID) ? picasaRoot.data.title: "My picasa albums");
+                            this.itemsReceived(this, items, folderId, account, (folderId!= account.UserID) ? picasaRoot.data.title: "My picasa albums");
                         }
 
                     }
@@ -505,11 +505,11 @@ namespace Photo2Cloud.Core
         }
         private void CallbackRefreshStream(IAsyncResult result)
         {
-            object[] array = (object[])result.AsyncState;
+            object[] asyncState = (object[])result.AsyncState;
             // The `request` field is reassigned so that AbortRequest can still cancel this
             // refresh.
-            this.request = (HttpWebRequest)array[0];
-            Account account = (Account)array[1];
+            this.request = (HttpWebRequest)asyncState[0];
+            Account account = (Account)asyncState[1];
             Stream requestStream;
             try
             {
@@ -523,14 +523,14 @@ namespace Photo2Cloud.Core
                 }
                 return;
             }
-            List<string> list = new List<string>
+            List<string> parameters = new List<string>
             {
                 "client_id=" + HttpUtility.UrlEncode("YOUR_CLIENT_ID.apps.googleusercontent.com"),
                 "client_secret=" + HttpUtility.UrlEncode("YOUR_CLIENT_SECRET"),
                 "refresh_token=" + HttpUtility.UrlEncode(account.RefreshToken),
                 "grant_type=refresh_token"
             };
-            byte[] bytes = Encoding.UTF8.GetBytes(string.Join("&", list.ToArray()));
+            byte[] bytes = Encoding.UTF8.GetBytes(string.Join("&", parameters.ToArray()));
             requestStream.Write(bytes, 0, bytes.Length);
             requestStream.Close();
             object[] state = new object[]
@@ -547,9 +547,9 @@ namespace Photo2Cloud.Core
         {
             try
             {
-                object[] array = (object[])asyncResult.AsyncState;
-                HttpWebRequest httpWebRequest = (HttpWebRequest)array[0];
-                Account account = (Account)array[1];
+                object[] state = (object[])asyncResult.AsyncState;
+                HttpWebRequest httpWebRequest = (HttpWebRequest)state[0];
+                Account account = (Account)state[1];
                 using (WebResponse webResponse = httpWebRequest.EndGetResponse(asyncResult))
                 {
                     using (Stream responseStream = webResponse.GetResponseStream())
@@ -557,7 +557,7 @@ namespace Photo2Cloud.Core
                         DataContractJsonSerializer dataContractJsonSerializer = new DataContractJsonSerializer(typeof(GoogleAuthorizationCode));
                         GoogleAuthorizationCode gAutCode = dataContractJsonSerializer.ReadObject(responseStream) as GoogleAuthorizationCode;
                         account.Token = gAutCode.AccessToken;
-                        account.Expires = DateTime.Now.Add(TimeSpan.FromSeconds((double)int.Parse(gAutCode.ExpiresIn)));
+                        account.Expires = DateTime.Now.Add(TimeSpan.FromSeconds(int.Parse(gAutCode.ExpiresIn)));
                         // The new token is saved before the listing is retried, so a later launch
                         // does not need to refresh again.
                         Photo2Cloud.DL.Photo2Cloud.SaveItem<Account>(account);
@@ -626,10 +626,10 @@ namespace Photo2Cloud.Core
         /// </summary>
         private void CallbackCreateFolderStream(IAsyncResult result)
         {
-            object[] array = (object[])result.AsyncState;
-            this.request = (HttpWebRequest)array[0];
-            string folderName = (string)array[3];
-            string access = (string)array[4];
+            object[] state = (object[])result.AsyncState;
+            this.request = (HttpWebRequest)state[0];
+            string folderName = (string)state[3];
+            string access = (string)state[4];
             Stream requestStream;
             try
             {
@@ -736,10 +736,10 @@ namespace Photo2Cloud.Core
                 this.providerError(this, "There was an error executing your request. Please try again!");
                 return;
             }
-            string text=new StreamReader(responseStream).ReadToEnd();
-            if(text.CompareTo("") != 0)
+            string responseBody=new StreamReader(responseStream).ReadToEnd();
+            if(responseBody.CompareTo("") != 0)
             {
-                this.providerError(this, text);
+                this.providerError(this, responseBody);
                 return;
             }
             this.providerError(this, exception.Message);
@@ -754,12 +754,12 @@ namespace Photo2Cloud.Core
             input.Seek(0L, SeekOrigin.Begin);
             while (true)
             {
-                int num = input.Read(buffer, 0, buffer.Length);
-                if (num <= 0)
+                int bytesRead = input.Read(buffer, 0, buffer.Length);
+                if (bytesRead <= 0)
                 {
                     break;
                 }
-                output.Write(buffer, 0, num);
+                output.Write(buffer, 0, bytesRead);
             }
         }
         /// <summary>
@@ -834,26 +834,26 @@ namespace Photo2Cloud.Core
             add
             {
                 ProviderErrorHandler providerErrorHandler = this.providerError;
-                ProviderErrorHandler providerErrorHandler2;
+                ProviderErrorHandler original;
                 do
                 {
-                    providerErrorHandler2 = providerErrorHandler;
-                    ProviderErrorHandler value2 = (ProviderErrorHandler)Delegate.Combine(providerErrorHandler2, value);
-                    providerErrorHandler = Interlocked.CompareExchange<ProviderErrorHandler>(ref this.providerError, value2, providerErrorHandler2);
+                    original = providerErrorHandler;
+                    ProviderErrorHandler updated = (ProviderErrorHandler)Delegate.Combine(original, value);
+                    providerErrorHandler = Interlocked.CompareExchange<ProviderErrorHandler>(ref this.providerError, updated, original);
                 }
-                while (providerErrorHandler != providerErrorHandler2);
+                while (providerErrorHandler != original);
             }
             remove
             {
                 ProviderErrorHandler providerErrorHandler = this.providerError;
-                ProviderErrorHandler providerErrorHandler2;
+                ProviderErrorHandler original;
                 do
                 {
-                    providerErrorHandler2 = providerErrorHandler;
-                    ProviderErrorHandler value2 = (ProviderErrorHandler)Delegate.Remove(providerErrorHandler2, value);
-                    providerErrorHandler = Interlocked.CompareExchange<ProviderErrorHandler>(ref this.providerError, value2, providerErrorHandler2);
+                    original = providerErrorHandler;
+                    ProviderErrorHandler updated = (ProviderErrorHandler)Delegate.Remove(original, value);
+                    providerErrorHandler = Interlocked.CompareExchange<ProviderErrorHandler>(ref this.providerError, updated, original);
                 }
-                while (providerErrorHandler != providerErrorHandler2);
+                while (providerErrorHandler != original);
             }
         }
         public event NavigateToUrlHandler NavigateToUrl
@@ -861,26 +861,26 @@ namespace Photo2Cloud.Core
             add
             {
                 NavigateToUrlHandler navigateToUrlHandler = this.navigateToUrl;
-                NavigateToUrlHandler navigateToUrlHandler2;
+                NavigateToUrlHandler original;
                 do
                 {
-                    navigateToUrlHandler2 = navigateToUrlHandler;
-                    NavigateToUrlHandler value2 = (NavigateToUrlHandler)Delegate.Combine(navigateToUrlHandler2, value);
-                    navigateToUrlHandler = Interlocked.CompareExchange<NavigateToUrlHandler>(ref this.navigateToUrl, value2, navigateToUrlHandler2);
+                    original = navigateToUrlHandler;
+                    NavigateToUrlHandler updated = (NavigateToUrlHandler)Delegate.Combine(original, value);
+                    navigateToUrlHandler = Interlocked.CompareExchange<NavigateToUrlHandler>(ref this.navigateToUrl, updated, original);
                 }
-                while (navigateToUrlHandler != navigateToUrlHandler2);
+                while (navigateToUrlHandler != original);
             }
             remove
             {
                 NavigateToUrlHandler navigateToUrlHandler = this.navigateToUrl;
-                NavigateToUrlHandler navigateToUrlHandler2;
+                NavigateToUrlHandler original;
                 do
                 {
-                    navigateToUrlHandler2 = navigateToUrlHandler;
-                    NavigateToUrlHandler value2 = (NavigateToUrlHandler)Delegate.Remove(navigateToUrlHandler2, value);
-                    navigateToUrlHandler = Interlocked.CompareExchange<NavigateToUrlHandler>(ref this.navigateToUrl, value2, navigateToUrlHandler2);
+                    original = navigateToUrlHandler;
+                    NavigateToUrlHandler updated = (NavigateToUrlHandler)Delegate.Remove(original, value);
+                    navigateToUrlHandler = Interlocked.CompareExchange<NavigateToUrlHandler>(ref this.navigateToUrl, updated, original);
                 }
-                while (navigateToUrlHandler != navigateToUrlHandler2);
+                while (navigateToUrlHandler != original);
             }
         }
         public event AccountReadyHandler AccountReady
@@ -888,26 +888,26 @@ namespace Photo2Cloud.Core
             add
             {
                 AccountReadyHandler accountReadyHandler = this.accountReady;
-                AccountReadyHandler accountReadyHandler2;
+                AccountReadyHandler original;
                 do
                 {
-                    accountReadyHandler2 = accountReadyHandler;
-                    AccountReadyHandler value2 = (AccountReadyHandler)Delegate.Combine(accountReadyHandler2, value);
-                    accountReadyHandler = Interlocked.CompareExchange<AccountReadyHandler>(ref this.accountReady, value2, accountReadyHandler2);
+                    original = accountReadyHandler;
+                    AccountReadyHandler updated = (AccountReadyHandler)Delegate.Combine(original, value);
+                    accountReadyHandler = Interlocked.CompareExchange<AccountReadyHandler>(ref this.accountReady, updated, original);
                 }
-                while (accountReadyHandler != accountReadyHandler2);
+                while (accountReadyHandler != original);
             }
             remove
             {
                 AccountReadyHandler accountReadyHandler = this.accountReady;
-                AccountReadyHandler accountReadyHandler2;
+                AccountReadyHandler original;
                 do
                 {
-                    accountReadyHandler2 = accountReadyHandler;
-                    AccountReadyHandler value2 = (AccountReadyHandler)Delegate.Remove(accountReadyHandler2, value);
-                    accountReadyHandler = Interlocked.CompareExchange<AccountReadyHandler>(ref this.accountReady, value2, accountReadyHandler2);
+                    original = accountReadyHandler;
+                    AccountReadyHandler updated = (AccountReadyHandler)Delegate.Remove(original, value);
+                    accountReadyHandler = Interlocked.CompareExchange<AccountReadyHandler>(ref this.accountReady, updated, original);
                 }
-                while (accountReadyHandler != accountReadyHandler2);
+                while (accountReadyHandler != original);
             }
         }
         public event ItemsReceivedHandler ItemsReceived
@@ -915,26 +915,26 @@ namespace Photo2Cloud.Core
             add
             {
                 ItemsReceivedHandler itemsReceivedHandler = this.itemsReceived;
-                ItemsReceivedHandler itemsReceivedHandler2;
+                ItemsReceivedHandler original;
                 do
                 {
-                    itemsReceivedHandler2 = itemsReceivedHandler;
-                    ItemsReceivedHandler value2 = (ItemsReceivedHandler)Delegate.Combine(itemsReceivedHandler2, value);
-                    itemsReceivedHandler = Interlocked.CompareExchange<ItemsReceivedHandler>(ref this.itemsReceived, value2, itemsReceivedHandler2);
+                    original = itemsReceivedHandler;
+                    ItemsReceivedHandler updated = (ItemsReceivedHandler)Delegate.Combine(original, value);
+                    itemsReceivedHandler = Interlocked.CompareExchange<ItemsReceivedHandler>(ref this.itemsReceived, updated, original);
                 }
-                while (itemsReceivedHandler != itemsReceivedHandler2);
+                while (itemsReceivedHandler != original);
             }
             remove
             {
                 ItemsReceivedHandler itemsReceivedHandler = this.itemsReceived;
-                ItemsReceivedHandler itemsReceivedHandler2;
+                ItemsReceivedHandler original;
                 do
                 {
-                    itemsReceivedHandler2 = itemsReceivedHandler;
-                    ItemsReceivedHandler value2 = (ItemsReceivedHandler)Delegate.Remove(itemsReceivedHandler2, value);
-                    itemsReceivedHandler = Interlocked.CompareExchange<ItemsReceivedHandler>(ref this.itemsReceived, value2, itemsReceivedHandler2);
+                    original = itemsReceivedHandler;
+                    ItemsReceivedHandler updated = (ItemsReceivedHandler)Delegate.Remove(original, value);
+                    itemsReceivedHandler = Interlocked.CompareExchange<ItemsReceivedHandler>(ref this.itemsReceived, updated, original);
                 }
-                while (itemsReceivedHandler != itemsReceivedHandler2);
+                while (itemsReceivedHandler != original);
             }
         }
         public event FolderCreatedHandler FolderCreated
@@ -942,26 +942,26 @@ namespace Photo2Cloud.Core
             add
             {
                 FolderCreatedHandler folderCreatedHandler = this.folderCreated;
-                FolderCreatedHandler folderCreatedHandler2;
+                FolderCreatedHandler original;
                 do
                 {
-                    folderCreatedHandler2 = folderCreatedHandler;
-                    FolderCreatedHandler value2 = (FolderCreatedHandler)Delegate.Combine(folderCreatedHandler2, value);
-                    folderCreatedHandler = Interlocked.CompareExchange<FolderCreatedHandler>(ref this.folderCreated, value2, folderCreatedHandler2);
+                    original = folderCreatedHandler;
+                    FolderCreatedHandler updated = (FolderCreatedHandler)Delegate.Combine(original, value);
+                    folderCreatedHandler = Interlocked.CompareExchange<FolderCreatedHandler>(ref this.folderCreated, updated, original);
                 }
-                while (folderCreatedHandler != folderCreatedHandler2);
+                while (folderCreatedHandler != original);
             }
             remove
             {
                 FolderCreatedHandler folderCreatedHandler = this.folderCreated;
-                FolderCreatedHandler folderCreatedHandler2;
+                FolderCreatedHandler original;
                 do
                 {
-                    folderCreatedHandler2 = folderCreatedHandler;
-                    FolderCreatedHandler value2 = (FolderCreatedHandler)Delegate.Remove(folderCreatedHandler2, value);
-                    folderCreatedHandler = Interlocked.CompareExchange<FolderCreatedHandler>(ref this.folderCreated, value2, folderCreatedHandler2);
+                    original = folderCreatedHandler;
+                    FolderCreatedHandler updated = (FolderCreatedHandler)Delegate.Remove(original, value);
+                    folderCreatedHandler = Interlocked.CompareExchange<FolderCreatedHandler>(ref this.folderCreated, updated, original);
                 }
-                while (folderCreatedHandler != folderCreatedHandler2);
+                while (folderCreatedHandler != original);
             }
         }
     }

@@ -683,7 +683,7 @@ namespace Photo2Cloud.Core
                 return;
             }
 
-            WebResponse response = exception.Response as WebResponse;
+            WebResponse response = exception.Response;
 
             Stream stream = response.GetResponseStream();
 

@@ -43,7 +43,7 @@ namespace Photo2Cloud.Core.Models
         private bool _isTransferRunning;
         private int exitSeconds = 10;
         private bool WiFiConnected;
-        private bool PowerConneted;
+        private bool PowerConnected;
         private bool finishedRebuild = false;
         private int manualID = -1;
         #endregion
@@ -66,8 +66,8 @@ namespace Photo2Cloud.Core.Models
         /// <summary>
         /// This function is called the the service beat is changed
         /// </summary>
-        /// <param name="obj"></param>
-        private void ServiceBeat(object obj)
+        /// <param name="state"></param>
+        private void ServiceBeat(object state)
         {
             // The timer is one-shot. It is stopped at once so a slow beat can never overlap the
             // next one, and it is re-armed only after the work below has ended.
@@ -96,7 +96,7 @@ namespace Photo2Cloud.Core.Models
         /// </summary>
         public void StartBeating()
         {
-            // Runs its setup only while _beating is false. Nothing shown here sets it to true.
+            // Runs its setup only while _beating is false. Nothing sets it to true.
             if (!_beating)
             {
                 // Requests live in BackgroundTransferService.Requests, not in this object.
@@ -421,10 +421,10 @@ namespace Photo2Cloud.Core.Models
                         while (k < photos.Count)
                         {
                             // Finding IT taking the values tuntil it reaches an item in the media library
-                            string name1 = photos[k].Date.ToString("yyyyMMdd_HHmmss_") + photos[k].Name;
+                            string uploadName = photos[k].Date.ToString("yyyyMMdd_HHmmss_") + photos[k].Name;
                             // Skips destination files whose names sort before this photo. Those
                             // files have no matching photo and are ignored.
-                            while (m < items.Count && items[m].Name.CompareTo(name1) < 0)
+                            while (m < items.Count && items[m].Name.CompareTo(uploadName) < 0)
                             {
                                 m++;
                             }
@@ -433,7 +433,7 @@ namespace Photo2Cloud.Core.Models
                             {
                                 // The photo sorts before the current destination file, so the
                                 // destination does not have it and it is queued as unsent.
-                                if (name1.CompareTo(items[m].Name) < 0)
+                                if (uploadName.CompareTo(items[m].Name) < 0)
                                 {
                                     contents.Add(new AlbumContent
                                     {
@@ -443,7 +443,7 @@ namespace Photo2Cloud.Core.Models
                                         ErrorMessage = "",
                                         InQueue = false,
                                         Name = photos[k].Name,
-                                        UploadName = name1,
+                                        UploadName = uploadName,
                                         New = false,
                                         PhotoDateTime = photos[k].Date.ToString("yyyyMMddHHmmssff"),
                                         Height = photos[k].Height,
@@ -453,7 +453,7 @@ namespace Photo2Cloud.Core.Models
                                         SentError = false
                                     });
                                 }
-                                else if (name1.CompareTo(items[m].Name) == 0)
+                                else if (uploadName.CompareTo(items[m].Name) == 0)
                                 {
                                     // Same upload name in the destination: the photo is recorded
                                     // as already sent, with an error flag, the destination's
@@ -469,7 +469,7 @@ namespace Photo2Cloud.Core.Models
                                         ErrorMessage = "A photo with the same name already exists in the destination folder",
                                         InQueue = false,
                                         Name = photos[k].Name,
-                                        UploadName = name1,
+                                        UploadName = uploadName,
                                         New = false,
                                         PhotoDateTime = photos[k].Date.ToString("yyyyMMddHHmmssff"),
                                         Height = photos[k].Height,
@@ -497,7 +497,7 @@ namespace Photo2Cloud.Core.Models
                                     ErrorMessage = "",
                                     InQueue = false,
                                     Name = photos[k].Name,
-                                    UploadName = name1,
+                                    UploadName = uploadName,
                                     New = false,
                                     PhotoDateTime = photos[k].Date.ToString("yyyyMMddHHmmssff"),
                                     Height = photos[k].Height,
@@ -554,7 +554,7 @@ namespace Photo2Cloud.Core.Models
         {
             get
             {
-                // Fixed cap. UpdateServiceStatus uses the same literal 5 when deciding whether to
+                // Fixed cap. UpdateServiceStatus compares against it when deciding whether to
                 // add requests.
                 return 5;
             }
@@ -580,15 +580,15 @@ namespace Photo2Cloud.Core.Models
 
                     try
                     {
-                        // New requests are added only while fewer than 5 are registered. The inner
-                        // loop checks the count again after each Add.
-                        if (BackgroundTransferService.Requests.Count() < 5)
+                        // New requests are added only while fewer than MaxQueueSize are registered. The
+                        // inner loop checks the count again after each Add.
+                        if (BackgroundTransferService.Requests.Count() < MaxQueueSize)
                         {
                             // Both flags are reset first. If reading the interfaces fails, the
                             // photos are then chosen as if Wi-Fi and external power were both
                             // missing.
                             WiFiConnected = false;
-                            PowerConneted = false;
+                            PowerConnected = false;
                             try
                             {
                                 NetworkInterfaceList nii = new NetworkInterfaceList();
@@ -606,18 +606,18 @@ namespace Photo2Cloud.Core.Models
                                 }
                                 // Compares the enum name as a string. External power is the only
                                 // value taken as connected.
-                                PowerConneted = DeviceStatus.PowerSource.ToString().CompareTo("External") == 0;
+                                PowerConnected = DeviceStatus.PowerSource.ToString().CompareTo("External") == 0;
                             }
                             catch { }
 
                             // this way the service will add internet connection selection him.
-                            List<JoinAlbumContent> newContents = Photo2Cloud.DL.Photo2Cloud.GetNextPhotos(WiFiConnected, PowerConneted, ManualID, _isTransferRunning);
+                            List<JoinAlbumContent> newContents = Photo2Cloud.DL.Photo2Cloud.GetNextPhotos(WiFiConnected, PowerConnected, ManualID, _isTransferRunning);
                             if (newContents.Count > 0)
                             {
                                 // Uses only the first media source, which is the phone's own
                                 // library.
                                 PictureAlbumCollection albums = new MediaLibrary(MediaSource.GetAvailableMediaSources()[0]).RootPictureAlbum.Albums;
-                                for (int i = 0; i < newContents.Count && BackgroundTransferService.Requests.Count() < 5; i++)
+                                for (int i = 0; i < newContents.Count && BackgroundTransferService.Requests.Count() < MaxQueueSize; i++)
                                 {
                                     bool albumFound = false;
                                     for (int j = 0; j < albums.Count && albumFound == false; j++)
@@ -912,9 +912,9 @@ namespace Photo2Cloud.Core.Models
             {
                 lock (locker)
                 {
-                    // singleVreak is used to find if some item was modified anywhere in service reading.
+                    // itemModified is used to find if some item was modified anywhere in service reading.
                     // This way we avoid the unused "save" operations on the tile content
-                    bool singleBreak = false;
+                    bool itemModified = false;
                     try
                     {
                         // Uses only the first media source, as in UpdateServiceStatus.
@@ -943,7 +943,7 @@ namespace Photo2Cloud.Core.Models
                                             // quit if the limit is reached
                                             if (AlbumsRefreshed != null)
                                             {
-                                                if (singleBreak)
+                                                if (itemModified)
                                                     AlbumsRefreshed(null, null);
                                             }
 
@@ -985,7 +985,7 @@ namespace Photo2Cloud.Core.Models
                                                         SentDateTime = DateTime.MinValue,
                                                         SentError = false
                                                     });
-                                                    singleBreak = true;
+                                                    itemModified = true;
                                                 }
                                                 else
                                                 {
@@ -1006,7 +1006,7 @@ namespace Photo2Cloud.Core.Models
                                                         SentError = true,
                                                         ErrorMessage = "Cannot read the picture from the media library."
                                                     });
-                                                    singleBreak = true;
+                                                    itemModified = true;
                                                 }
                                             }
                                             else
@@ -1031,7 +1031,7 @@ namespace Photo2Cloud.Core.Models
                                                             photos[i].ErrorMessage = "Cannot read the file from the media album.";
                                                         }
                                                         Photo2Cloud.DL.Photo2Cloud.SaveItem(photos[i]);
-                                                        singleBreak = true;
+                                                        itemModified = true;
                                                     }
                                             }
 
@@ -1063,7 +1063,7 @@ namespace Photo2Cloud.Core.Models
                                                     SentDateTime = DateTime.MinValue,
                                                     SentError = false
                                                 });
-                                                singleBreak = true;
+                                                itemModified = true;
                                             }
                                             else
                                             {
@@ -1084,7 +1084,7 @@ namespace Photo2Cloud.Core.Models
                                                     SentError = true,
                                                     ErrorMessage = "Cannot read the file from the media album."
                                                 });
-                                                singleBreak = true;
+                                                itemModified = true;
                                             }
 
                                             // skip duplicates
@@ -1103,7 +1103,7 @@ namespace Photo2Cloud.Core.Models
                         if (AlbumsRefreshed != null)
                         {
                             // Listeners are told only if at least one row was saved.
-                            if (singleBreak)
+                            if (itemModified)
                                 AlbumsRefreshed(null, null);
                         }
                     }

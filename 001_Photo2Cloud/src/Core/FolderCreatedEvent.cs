@@ -1,7 +1,7 @@
 namespace Photo2Cloud.Core
 {
     /// <summary>
-    /// Raised with the name of the folder a provider created.
+    /// Raised with the ID of the folder a provider created.
     /// </summary>
-    public delegate void FolderCreatedHandler(object sender, string folderName);
+    public delegate void FolderCreatedHandler(object sender, string folderID);
 }

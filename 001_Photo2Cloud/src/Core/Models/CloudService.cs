@@ -64,13 +64,13 @@ namespace Photo2Cloud.Core.Models
        
      
 
-        void cloudService_FolderCreated(object sender, string folderName)
+        void cloudService_FolderCreated(object sender, string folderID)
         {
             // Raising an event with no subscribers would throw, hence the null checks in every
             // relay.
             if (FolderCreated != null)
             {
-                FolderCreated(sender, folderName);
+                FolderCreated(sender, folderID);
             }
            
         }

@@ -133,7 +133,7 @@ namespace Photo2Cloud.Core.ViewModels
 				this._albums = Photo2Cloud.GetAllAlbums();
 				}
 
-				this.InvokeOnMainThread(this.Loaded2);
+				this.InvokeOnMainThread(this.AlbumsLoaded);
 			});
 		}
 
@@ -279,7 +279,7 @@ namespace Photo2Cloud.Core.ViewModels
 			IsBusy = false;
 		}
 
-		private void Loaded2()
+		private void AlbumsLoaded()
 		{
 			this.FirePropertyChanged(() => Albums);
 			this.FirePropertyChanged(() => Label_AddMapping_Visibility);

@@ -99,11 +99,11 @@ namespace Photo2Cloud.Core.ViewModels
                 });
         }
 
-        private void Service_FolderCreated(object sender, string folderName)
+        private void Service_FolderCreated(object sender, string folderID)
         {
             // RefreshFolder now lists this folder rather than creating it again, because
             // FolderName was cleared when the create request was sent.
-            Service.Album.FolderID = folderName;
+            Service.Album.FolderID = folderID;
             this.RefreshFolder();
         }
 

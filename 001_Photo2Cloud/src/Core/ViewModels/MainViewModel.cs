@@ -139,23 +139,23 @@ namespace Photo2Cloud.Core.ViewModels
             {
                 _lbl_accounts = Photo2Cloud.DL.Photo2Cloud.CountTable<Account>().ToString();
                 _lbl_mappings = Photo2Cloud.DL.Photo2Cloud.CountTable<Album>().ToString();
-                DBContent s = Photo2Cloud.DL.Photo2Cloud.Global_GetDBContent();
-                _lbl_bytessent = Converters.BytesToString(s.BytesSent);
-                var t = s.BytesToSend;
+                DBContent dbContent = Photo2Cloud.DL.Photo2Cloud.Global_GetDBContent();
+                _lbl_bytessent = Converters.BytesToString(dbContent.BytesSent);
+                var bytesToSend = dbContent.BytesToSend;
                 // A value of -1 means the pending total is still being calculated, so a text is
                 // shown instead of a formatted byte count.
-                if(t==-1)
+                if(bytesToSend==-1)
                 {
                     _lbl_bytestosend = "Updating";
                 }
                 else
                 {
-                    _lbl_bytestosend = Converters.BytesToString(t);
+                    _lbl_bytestosend = Converters.BytesToString(bytesToSend);
                 }
-                _lbl_photostosend = s.PhotosToSend.ToString();
-                _lbl_photossent = s.PhotosSent.ToString();
-                _lbl_photoserror = s.PhotosErrors.ToString();
-                DateTime time = s.LastPhoto;
+                _lbl_photostosend = dbContent.PhotosToSend.ToString();
+                _lbl_photossent = dbContent.PhotosSent.ToString();
+                _lbl_photoserror = dbContent.PhotosErrors.ToString();
+                DateTime time = dbContent.LastPhoto;
                 // DateTime.MinValue marks that no photo has been sent yet, so both date and time
                 // labels are left empty.
                 if (time != DateTime.MinValue)
@@ -194,9 +194,9 @@ namespace Photo2Cloud.Core.ViewModels
                 // including the initial empty string, hides the errors view.
                 try
                 {
-                    int a = int.Parse(_lbl_photoserror);
+                    int errorCount = int.Parse(_lbl_photoserror);
 
-                    if (a > 0)
+                    if (errorCount > 0)
                     {
                         return Visibility.Visible;
                     }

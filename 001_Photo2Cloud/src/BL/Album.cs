@@ -286,8 +286,8 @@ namespace Photo2Cloud.BL
         private long _bytesSent;
         public long BytesSent { get { return _bytesSent; } set { _bytesSent = value; } }
 
-        private long _bytesToSendSend;
-        public long BytesToSend { get { return _bytesToSendSend; } set { _bytesToSendSend = value; } }
+        private long _bytesToSend;
+        public long BytesToSend { get { return _bytesToSend; } set { _bytesToSend = value; } }
 
         private string _providerType;
         public string ProviderType { get { return _providerType; } set { _providerType = value; } }
@@ -311,7 +311,7 @@ namespace Photo2Cloud.BL
         {
             // -1 is the sentinel that the Sent and ToSend getters check for to show "Updating".
             this._bytesSent = -1;
-            this._bytesToSendSend = -1;
+            this._bytesToSend = -1;
             this._providerType = "";
             this._photosSent = 0;
             this._photosErrors = 0;

@@ -27,7 +27,7 @@ namespace Photo2Cloud.BL
         private string _accountName = "";
 
         private PropertyChangedEventHandler _propertyChanged;
-        private Object obj = new Object();
+        private Object _imageLock = new Object();
 
         /// <summary>
         /// Handlers are added and removed with a compare-and-swap retry loop. If another thread
@@ -216,7 +216,7 @@ namespace Photo2Cloud.BL
         /// </summary>
         private void LoadImage(String imageFile)
         {
-            lock (obj)
+            lock (_imageLock)
             {
                 try
                 {

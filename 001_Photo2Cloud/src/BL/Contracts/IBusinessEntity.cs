@@ -1,7 +1,7 @@
 namespace Photo2Cloud.BL.Contracts
 {
     /// <summary>
-    /// Shown code treats an Account ID of 0 as not yet stored.
+    /// An ID of 0 marks an entity that has not been stored yet.
     /// </summary>
     public interface IBusinessEntity
     {

@@ -18,7 +18,7 @@ namespace Photo2Cloud.Core.Models.Structures
 				/// Serializes LoadImage calls, so two queued loads for this item never read storage
 				/// at the same time.
 				/// </summary>
-				object obj = new object ();
+				object _imageLock = new object ();
 
         private long _bytesSent;
         private long _totalBytesToSend;
@@ -116,7 +116,7 @@ namespace Photo2Cloud.Core.Models.Structures
         /// </summary>
         private void LoadImage(string imageFile)
         {
-            lock (obj)
+            lock (_imageLock)
             {
                 try
                 {

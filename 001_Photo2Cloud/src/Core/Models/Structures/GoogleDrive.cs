@@ -87,10 +87,7 @@ namespace Photo2Cloud.Core.Models.Structures
         [DataMember(Name = "description")]
         public string Description { get; set; }
 
-        /// <summary>
-        /// The JSON key read into Labels is exactly the string given here.
-        /// </summary>
-        [DataMember(Name = "descrilabelsption")]
+        [DataMember(Name = "labels")]
         public DriveLabels Labels { get; set; }
 
         [DataMember(Name = "createdDate")]

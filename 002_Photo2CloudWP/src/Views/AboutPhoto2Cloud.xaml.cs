@@ -34,8 +34,8 @@ namespace Photo2Cloud.WP.Views
             // Treats the Build part as days since 2000-01-01 and Revision as two-second steps.
             // Example: Build 4000 with Revision 0 shows 2010.12.13.
             DateTime buildDate = new DateTime(2000, 1, 1);
-            var dt = buildDate.AddDays((double)assemblyObj.Version.Build);
-            buildDate = dt.AddSeconds((double)(assemblyObj.Version.Revision * 2));
+            buildDate = buildDate.AddDays(assemblyObj.Version.Build);
+            buildDate = buildDate.AddSeconds(assemblyObj.Version.Revision * 2);
             txtVersion.Text = "Version " + assemblyObj.Version.Major + "." + assemblyObj.Version.Minor + " (" + buildDate.ToString("yyyy.MM.dd") + ")";
         }
 
